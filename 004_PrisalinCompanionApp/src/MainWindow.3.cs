@@ -1,0 +1,28 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.WebSockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Prisalin.Companion.Overlay;
+using Prisalin.Companion.Protocol;
+
+namespace Prisalin.Companion.App;
+
+public partial class MainWindow : Window
+{
+    private void OnPrisalinOverlayContainerSelected(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_renderingPrisalinOverlay) return;
+        // Saves the draft under the old container before the next line switches the key, so the
+        // edits stay with the container they were made for.
+        if (_prisalinOverlayDraft is not null) CapturePrisalinOverlayContainer(OverlayContainer(_editingOverlayContainer, _prisalinOverlayDraft));
+        // A selection that has no tag, or isn't a ComboBoxItem, falls back to "unified".
+        _editingOverlayContainer = PrisalinOverlayContainerPicker.SelectedItem is ComboBoxItem item ? item.Tag?.ToString() ?? "unified" : "unified";
+        RenderPrisalinOverlayContainer();
+    }
+}
