@@ -9,11 +9,11 @@ namespace Prisalin.Companion.App;
 public partial class MainWindow
 {
     /// <summary>
-    /// Rebuilds the whole overlay form from the draft. With preserveDraft true, unsaved form edits
+    /// Rebuilds the whole overlay form from the draft. With force true, unsaved form edits
     /// are first copied into the draft so the rebuild does not discard them; pass false to reset
     /// the form to the draft as it stands.
     /// </summary>
-    private void RenderPrisalinOverlay(bool preserveDraft = true)
+    private void RenderPrisalinOverlay(bool force = true)
     {
         // Nothing is shown until the overlay service is initialized; the draft is not created
         // either.
@@ -24,7 +24,7 @@ public partial class MainWindow
             // never touch the saved object until saved.
             _prisalinOverlayDraft = _prisalinOverlay.Settings.CreateCopy();
         }
-        else if (preserveDraft && !_renderingPrisalinOverlay && !_prisalinOverlay.EditModeActive)
+        else if (force && !_renderingPrisalinOverlay && !_prisalinOverlay.EditModeActive)
         {
             // Skipped while a render is already running, since the controls then hold half-written
             // values, and while edit mode is active, where the draft is changed by dragging on the

@@ -184,6 +184,7 @@ public partial class MainWindow : Window
         BuildPluginNavigation();
         WireActions();
         RenderState(runtime.State);
+        RenderSettings(settings.Current);
         RenderTestStages(runtime.TestStages);
         RenderBenchmark(runtime.Benchmark);
         RenderSongOverlay();
