@@ -56,7 +56,9 @@ public partial class App : Application
                 _songOverlay
             };
             _mainWindow = new MainWindow(runtime, settings, _songOverlay, _prisalinOverlay, _plugins);
-            desktop.MainWindow = _mainWindow;
+            // The lifetime shows its MainWindow at start, so a background launch leaves it unset.
+            if (!Program.LaunchInBackground)
+                desktop.MainWindow = _mainWindow;
             ConfigureTray(desktop, runtime, _plugins);
             // Shuts down in a fixed order. AllowExit comes first so the window stops blocking the
             // close. The overlays are disposed before the runtime whose transports they were built

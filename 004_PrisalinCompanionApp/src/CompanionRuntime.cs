@@ -91,7 +91,18 @@ public sealed class CompanionRuntime : IAsyncDisposable
 
     internal DeviceCredential? Credential { get; private set; }
 
-    private static void OpenWithShell(string target) => Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+    private void OpenWithShell(string target)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+        }
+        catch (System.ComponentModel.Win32Exception exception)
+        {
+            // A desktop without a handler for the target must not take the companion down.
+            Log("open_failed", $"Could not open {target}: {exception.Message}");
+        }
+    }
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
