@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Prisalin.Companion.Abstractions;
+using Prisalin.Companion.Core;
 using Prisalin.Companion.Protocol;
 
 namespace Prisalin.Companion.App;
@@ -14,13 +17,24 @@ public sealed class CompanionRuntime : IAsyncDisposable
     private static readonly MetricStatistics NoStatistics = new(0, null, null, null, null, null, null, null);
     private readonly CompanionPaths _paths;
     private readonly CompanionSettingsStore _settings;
+    private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
     private readonly object _logGate = new();
+    private readonly object _stateGate = new();
+    private readonly SemaphoreSlim _connectGate = new(1, 1);
+    private readonly SecureCredentialStore _credentials;
+    private readonly CancellationTokenSource _lifetime = new();
+    private CancellationTokenSource? _reconnect;
+    private CompanionSocket? _socket;
 
     public CompanionRuntime(CompanionPaths paths, CompanionSettingsStore settings)
     {
         _paths = paths;
         _settings = settings;
+        _credentials = new SecureCredentialStore(paths.Root);
     }
+
+    internal static HttpClient Http { get; } = new();
+    public static string CompanionVersion { get; } = typeof(CompanionRuntime).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     public CompanionState State { get; private set; } = new();
     public IReadOnlyList<TestStage> TestStages { get; private set; } = StageNames.Select(name => new TestStage(name, "Not run yet.", TestStageState.NotRun)).ToArray();
@@ -38,7 +52,20 @@ public sealed class CompanionRuntime : IAsyncDisposable
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         await _settings.LoadAsync(cancellationToken);
-        Log("companion_started", $"Prisalin Companion {typeof(CompanionRuntime).Assembly.GetName().Version} started.");
+        Log("companion_started", $"Prisalin Companion {CompanionVersion} started.");
+        try
+        {
+            Credential = _credentials.Load();
+        }
+        catch (Exception exception) when (exception is CryptographicException or JsonException or IOException)
+        {
+            Log("credential_load_failed", $"The stored credential could not be read; pair again. {exception.Message}");
+        }
+        if (Credential is not null)
+        {
+            UpdateState(state => state with { Paired = true, DeviceName = Environment.MachineName, Host = Credential.Host, Detail = "Connecting to Prisalin…" });
+            await ConnectAsync();
+        }
     }
 
     public ICompanionPluginTransport CreatePluginTransport(string pluginId) => new CompanionPluginTransport(this, pluginId);
@@ -49,11 +76,120 @@ public sealed class CompanionRuntime : IAsyncDisposable
         OpenWithShell(_paths.LogsDirectory);
     }
 
-    public void OpenPrisalinWebUi() => throw new NotImplementedException();
+    public void OpenPrisalinWebUi()
+    {
+        if (Credential is null) Log("webui_unavailable", "Pair Prisalin Companion to open the Prisalin WebUI.");
+        else OpenWithShell(Credential.Host);
+    }
+
     public void OpenStreamTestingWebUi() => throw new NotImplementedException();
-    public Task PairAsync(string packagePath) => throw new NotImplementedException();
-    public Task ForgetDeviceAsync() => throw new NotImplementedException();
-    public Task RetryConnectionAsync() => throw new NotImplementedException();
+
+    /// <summary>Exchanges the package for a credential, keeps it and connects with it.</summary>
+    public async Task PairAsync(string packagePath)
+    {
+        Log("pairing_started", $"Pairing with the package {Path.GetFileName(packagePath)}.");
+        DeviceCredential credential;
+        try
+        {
+            var device = new { name = Environment.MachineName, install_id = _credentials.GetOrCreateInstallId(), companion_version = CompanionVersion };
+            credential = await new PairingClient(Http).PairAsync(packagePath, device, _lifetime.Token);
+        }
+        catch (Exception exception)
+        {
+            Log("pairing_failed", exception.Message);
+            throw;
+        }
+        _credentials.Save(credential);
+        Credential = credential;
+        Log("paired", $"Paired with Prisalin at {credential.Host}.");
+        UpdateState(state => state with { Paired = true, DeviceName = Environment.MachineName, Host = credential.Host, Detail = "Connecting to Prisalin…" });
+        await ConnectAsync();
+    }
+
+    public async Task ForgetDeviceAsync()
+    {
+        _reconnect?.Cancel();
+        await _connectGate.WaitAsync();
+        try
+        {
+            await DisconnectAsync();
+            _credentials.Remove();
+            Credential = null;
+        }
+        finally
+        {
+            _connectGate.Release();
+        }
+        Log("device_forgotten", "The credential was removed; pair again to reconnect.");
+        UpdateState(state => state with { Paired = false, Connected = false, DeviceName = null, Host = null, LastConnectedAt = null, Detail = new CompanionState().Detail });
+    }
+
+    public Task RetryConnectionAsync()
+    {
+        _reconnect?.Cancel();
+        return ConnectAsync();
+    }
+
+    /// <summary>
+    /// Opens a new companion socket with the stored credential. A failure or a later drop leaves
+    /// the state offline and tries again after ReconnectDelay.
+    /// </summary>
+    private async Task ConnectAsync()
+    {
+        await _connectGate.WaitAsync();
+        try
+        {
+            await DisconnectAsync();
+            if (Credential is not { } credential || _lifetime.IsCancellationRequested) return;
+            var socket = new CompanionSocket();
+            socket.Disconnected += exception => OnDisconnected(socket, exception);
+            socket.MessageReceived += OnMessageAsync;
+            try
+            {
+                await socket.ConnectAsync(credential, CompanionVersion, State.ObsBridgeLoadedVersion ?? State.ObsBridgeInstalledVersion ?? "none", _obsVersion, _lifetime.Token);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException || !_lifetime.IsCancellationRequested)
+            {
+                await socket.DisposeAsync();
+                Log("connect_failed", $"Could not reach Prisalin at {credential.Host}: {exception.Message}");
+                UpdateState(state => state with { Connected = false, Detail = $"Prisalin is offline ({exception.Message}). Retrying shortly." });
+                ScheduleReconnect();
+                return;
+            }
+            _socket = socket;
+            Log("connected", $"Connected to Prisalin at {credential.Host}, session {socket.SessionId}.");
+            UpdateState(state => state with { Connected = true, LastConnectedAt = DateTimeOffset.Now, Detail = $"Connected to Prisalin at {credential.Host}." });
+        }
+        finally
+        {
+            _connectGate.Release();
+        }
+    }
+
+    private void OnDisconnected(CompanionSocket socket, Exception exception)
+    {
+        if (!ReferenceEquals(socket, _socket)) return;
+        Log("disconnected", $"Prisalin connection lost: {exception.Message}");
+        UpdateState(state => state with { Connected = false, Detail = "Prisalin connection lost. Reconnecting…" });
+        ScheduleReconnect();
+    }
+
+    private void ScheduleReconnect()
+    {
+        var retry = new CancellationTokenSource();
+        Interlocked.Exchange(ref _reconnect, retry)?.Cancel();
+        _ = Task.Delay(ReconnectDelay, retry.Token).ContinueWith(_ => ConnectAsync(), retry.Token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+    }
+
+    private async Task DisconnectAsync()
+    {
+        if (Interlocked.Exchange(ref _socket, null) is { } socket)
+        {
+            await socket.DisposeAsync();
+        }
+    }
+
+    private Task OnMessageAsync(ServerEnvelope envelope) => Task.CompletedTask;
     public Task SelectSourceAsync(ObsSource source) => throw new NotImplementedException();
     public Task InstallBridgeAsync() => throw new NotImplementedException();
     public Task RemoveBridgeAsync() => throw new NotImplementedException();
@@ -90,6 +226,22 @@ public sealed class CompanionRuntime : IAsyncDisposable
     }
 
     internal DeviceCredential? Credential { get; private set; }
+    private string _obsVersion = "unknown";
+
+    /// <summary>
+    /// Every state change goes through here, so Health follows the facts and listeners get each
+    /// new state once.
+    /// </summary>
+    private void UpdateState(Func<CompanionState, CompanionState> change)
+    {
+        CompanionState state;
+        lock (_stateGate)
+        {
+            state = change(State);
+            State = state = state with { Health = state.Connected && state.ObsConnected && state.ObsBridgeInstalled && !state.ObsBridgeUpdateAvailable ? TrayHealth.Ready : TrayHealth.Degraded };
+        }
+        StateChanged?.Invoke(state);
+    }
 
     private void OpenWithShell(string target)
     {
@@ -104,5 +256,10 @@ public sealed class CompanionRuntime : IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public async ValueTask DisposeAsync()
+    {
+        _lifetime.Cancel();
+        _reconnect?.Cancel();
+        await DisconnectAsync();
+    }
 }

@@ -1,0 +1,227 @@
+// Stand-in for the Prisalin server, for trying and testing the companion on one machine. It writes
+// a pairing package, answers the pairing exchange, the companion's live socket and the plugin
+// routes under /plugins/<plugin id>/, and shows what it knows on its root page. Paired devices are
+// kept in its folder (PRISALIN_STANDIN_DIR, else a temp folder) so a restart keeps them.
+// Start: dotnet run --project stubs/PrisalinServer -- --urls http://127.0.0.1:5080
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Prisalin.Companion.Protocol;
+
+namespace Prisalin.StandIn;
+
+public static class PrisalinServer
+{
+    public static async Task Main(string[] args) => await (await Start(args, Console.Out)).WaitForShutdownAsync();
+
+    /// <summary>Starts the server and writes a fresh pairing package into its folder.</summary>
+    public static async Task<WebApplication> Start(string[] args, TextWriter console)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
+        var app = builder.Build();
+        var state = new ServerState(builder.Configuration["PRISALIN_STANDIN_DIR"] ?? Path.Combine(Path.GetTempPath(), "prisalin-standin"), console);
+        app.UseWebSockets();
+        app.MapGet("/", state.RootPage);
+        app.MapPost("/pair", state.ExchangeAsync);
+        app.MapGet("/plugins/prisalin_transcription/live", state.CompanionSocketAsync);
+        app.MapPost("/plugins/{pluginId}/{**path}", state.PluginPostAsync);
+        app.MapGet("/plugins/{pluginId}/{**path}", state.PluginSocketAsync);
+        await app.StartAsync();
+        state.Host = app.Urls.First();
+        state.WritePackage();
+        return app;
+    }
+}
+
+internal sealed class ServerState(string folder, TextWriter console)
+{
+    private readonly ConcurrentDictionary<string, string> _devices = Load(folder);
+    private readonly ConcurrentDictionary<string, long> _pluginMessages = new();
+    private readonly ConcurrentDictionary<Guid, CompanionSession> _sessions = new();
+    private string _token = "";
+    private long _expiresAt;
+    private bool _tokenUsed;
+
+    public string Host { get; set; } = "";
+    public string PackagePath => Path.Combine(folder, "pairing-package.json");
+
+    private static ConcurrentDictionary<string, string> Load(string folder)
+    {
+        var path = Path.Combine(folder, "devices.json");
+        return new(File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))! : []);
+    }
+
+    public void WritePackage()
+    {
+        Directory.CreateDirectory(folder);
+        lock (_devices)
+        {
+            _token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            _expiresAt = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds();
+            _tokenUsed = false;
+        }
+        var package = new PairingBootstrap("prisalin-companion-bootstrap-v1", _token, Host, Host + "/pair", _expiresAt, 1);
+        File.WriteAllText(PackagePath, JsonSerializer.Serialize(package, ProtocolV1.JsonOptions));
+        console.WriteLine($"Prisalin stand-in on {Host}; pairing package: {PackagePath}");
+    }
+
+    /// <summary>Accepts the current package's token once, before it expires.</summary>
+    public async Task<IResult> ExchangeAsync(HttpRequest request)
+    {
+        using var body = await JsonDocument.ParseAsync(request.Body);
+        var token = body.RootElement.TryGetProperty("token", out var value) ? value.GetString() : null;
+        var device = body.RootElement.TryGetProperty("device", out var info) ? info.ToString() : "{}";
+        lock (_devices)
+        {
+            if (token != _token) return Results.Text("This pairing package is not known to Prisalin.", statusCode: 400);
+            if (_tokenUsed) return Results.Text("This pairing package was already used. Download a new one.", statusCode: 400);
+            if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() >= _expiresAt) return Results.Text("This pairing package has expired. Download a new one.", statusCode: 400);
+            _tokenUsed = true;
+        }
+        var id = Guid.NewGuid().ToString("N");
+        var secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+        _devices[id] = secret;
+        File.WriteAllText(Path.Combine(folder, "devices.json"), JsonSerializer.Serialize(_devices));
+        console.WriteLine($"Paired device {id}: {device}");
+        return Results.Json(new { device_id = id, device_secret = secret, host = Host, capabilities = new[] { "captions", "benchmark", "stream_test" }, protocol_version = 1 });
+    }
+
+    /// <summary>The device id and secret from "PrisalinDevice id.secret", when they match a paired device.</summary>
+    private string? Authorize(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        if (!header.StartsWith("PrisalinDevice ", StringComparison.Ordinal)) return null;
+        var parts = header["PrisalinDevice ".Length..].Split('.', 2);
+        return parts.Length == 2 && _devices.TryGetValue(parts[0], out var secret) && CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(parts[1])) ? parts[0] : null;
+    }
+
+    public async Task CompanionSocketAsync(HttpContext context)
+    {
+        if (Authorize(context.Request) is not { } deviceId || !context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        var session = new CompanionSession(Guid.NewGuid(), deviceId, socket);
+        _sessions[session.Id] = session;
+        console.WriteLine($"Companion {deviceId} connected, session {session.Id}");
+        try
+        {
+            await session.RunAsync(context.RequestAborted);
+        }
+        catch (Exception exception) when (exception is WebSocketException or OperationCanceledException or InvalidDataException)
+        {
+        }
+        finally
+        {
+            _sessions.TryRemove(session.Id, out _);
+            console.WriteLine($"Companion session {session.Id} ended after {session.AudioFrames} audio frames");
+        }
+    }
+
+    public async Task<IResult> PluginPostAsync(HttpRequest request, string pluginId, string path)
+    {
+        if (Authorize(request) is null) return Results.Unauthorized();
+        using var body = await JsonDocument.ParseAsync(request.Body);
+        var count = _pluginMessages.AddOrUpdate($"{pluginId}/{path}", 1, (_, value) => value + 1);
+        console.WriteLine($"{pluginId}/{path} #{count}: {body.RootElement}");
+        return Results.Json(new { accepted = true, plugin = pluginId, path, count });
+    }
+
+    /// <summary>A plugin's live channel: each JSON frame it sends is answered with an acknowledgement of it.</summary>
+    public async Task PluginSocketAsync(HttpContext context, string pluginId, string path)
+    {
+        if (Authorize(context.Request) is null || !context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        try
+        {
+            while (await Frames.ReceiveAsync(socket, context.RequestAborted) is { } frame)
+            {
+                using var json = JsonDocument.Parse(frame.Body);
+                await Frames.SendJsonAsync(socket, new { type = "ack", plugin = pluginId, path, received = json.RootElement }, context.RequestAborted);
+            }
+        }
+        catch (Exception exception) when (exception is WebSocketException or OperationCanceledException or JsonException)
+        {
+        }
+    }
+
+    public IResult RootPage()
+    {
+        var html = new StringBuilder("<!doctype html><title>Prisalin (stand-in)</title><h1>Prisalin</h1>");
+        html.Append($"<p>Paired devices: {_devices.Count}. Pairing package: {System.Net.WebUtility.HtmlEncode(PackagePath)}</p><ul>");
+        foreach (var session in _sessions.Values) html.Append($"<li>Companion session {session.Id} ({session.DeviceId}): {session.AudioFrames} audio frames</li>");
+        html.Append("</ul>");
+        return Results.Content(html.ToString(), "text/html");
+    }
+}
+
+/// <summary>One companion connection: the hello handshake, pings and the audio frames it sends.</summary>
+internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socket)
+{
+    private long _audioFrames;
+
+    public Guid Id => id;
+    public string DeviceId => deviceId;
+    public long AudioFrames => Interlocked.Read(ref _audioFrames);
+
+    public async Task RunAsync(CancellationToken cancellationToken)
+    {
+        var hello = await Frames.ReceiveAsync(socket, cancellationToken);
+        if (hello is null || Frames.Type(hello.Body) != "hello") return;
+        await SendAsync("hello_ack", new { accepted = true }, cancellationToken);
+        while (await Frames.ReceiveAsync(socket, cancellationToken) is { } frame)
+        {
+            if (frame.Binary)
+            {
+                Interlocked.Increment(ref _audioFrames);
+                continue;
+            }
+            if (Frames.Type(frame.Body) == "ping") await SendAsync("pong", new { }, cancellationToken);
+        }
+    }
+
+    public Task SendAsync(string type, object payload, CancellationToken cancellationToken) =>
+        socket.SendAsync(ProtocolV1.EncodeEnvelope(type, payload, id), WebSocketMessageType.Text, true, cancellationToken);
+}
+
+internal sealed record Frame(bool Binary, byte[] Body);
+
+internal static class Frames
+{
+    /// <summary>The next whole message, or null once the peer closes.</summary>
+    public static async Task<Frame?> ReceiveAsync(WebSocket socket, CancellationToken cancellationToken)
+    {
+        using var body = new MemoryStream();
+        var buffer = new byte[8192];
+        WebSocketReceiveResult result;
+        do
+        {
+            result = await socket.ReceiveAsync(buffer, cancellationToken);
+            if (result.MessageType == WebSocketMessageType.Close) return null;
+            body.Write(buffer, 0, result.Count);
+            if (body.Length > ProtocolV1.MaxJsonBytes) throw new InvalidDataException("Message exceeds the protocol limit.");
+        } while (!result.EndOfMessage);
+        return new Frame(result.MessageType == WebSocketMessageType.Binary, body.ToArray());
+    }
+
+    public static string? Type(byte[] body)
+    {
+        using var json = JsonDocument.Parse(body);
+        return json.RootElement.TryGetProperty("type", out var type) ? type.GetString() : null;
+    }
+
+    public static Task SendJsonAsync(WebSocket socket, object payload, CancellationToken cancellationToken) =>
+        socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(payload, ProtocolV1.JsonOptions), WebSocketMessageType.Text, true, cancellationToken);
+}
