@@ -4,6 +4,7 @@ using System.Text.Json;
 using Prisalin.Companion.Abstractions;
 using Prisalin.Companion.Core;
 using Prisalin.Companion.Protocol;
+using Prisalin.Companion.Transcription;
 
 namespace Prisalin.Companion.App;
 
@@ -11,7 +12,7 @@ namespace Prisalin.Companion.App;
 /// The companion's engine behind the window and tray: state, settings, logs, the Prisalin and OBS
 /// links and the tests. Events may be raised on any thread; the UI posts them to its own.
 /// </summary>
-public sealed class CompanionRuntime : IAsyncDisposable
+public sealed partial class CompanionRuntime : IAsyncDisposable
 {
     private static readonly string[] StageNames = ["Paired", "Prisalin connected", "OBS bridge", "Primary source", "Audio reaching Prisalin", "Caption returned"];
     private static readonly MetricStatistics NoStatistics = new(0, null, null, null, null, null, null, null);
@@ -31,6 +32,9 @@ public sealed class CompanionRuntime : IAsyncDisposable
         _paths = paths;
         _settings = settings;
         _credentials = new SecureCredentialStore(paths.Root);
+        _bridgeTarget = Environment.GetEnvironmentVariable("PRISALIN_OBS_PLUGIN_DIR") is { Length: > 0 } target ? target : paths.BridgeDirectory;
+        _bridge = new ObsBridgePipe(ObsBridgeIdentity.CurrentUserHash(), OnBridgeMessageAsync, OnBridgeAudioAsync);
+        _bridge.ConnectionChanged += OnBridgeConnectionChanged;
     }
 
     internal static HttpClient Http { get; } = new();
@@ -53,6 +57,8 @@ public sealed class CompanionRuntime : IAsyncDisposable
     {
         await _settings.LoadAsync(cancellationToken);
         Log("companion_started", $"Prisalin Companion {CompanionVersion} started.");
+        RefreshBridgeState();
+        _bridge.Start();
         try
         {
             Credential = _credentials.Load();
@@ -157,6 +163,7 @@ public sealed class CompanionRuntime : IAsyncDisposable
                 return;
             }
             _socket = socket;
+            await SendObsStateAsync();
             Log("connected", $"Connected to Prisalin at {credential.Host}, session {socket.SessionId}.");
             UpdateState(state => state with { Connected = true, LastConnectedAt = DateTimeOffset.Now, Detail = $"Connected to Prisalin at {credential.Host}." });
         }
@@ -189,10 +196,17 @@ public sealed class CompanionRuntime : IAsyncDisposable
         }
     }
 
-    private Task OnMessageAsync(ServerEnvelope envelope) => Task.CompletedTask;
-    public Task SelectSourceAsync(ObsSource source) => throw new NotImplementedException();
-    public Task InstallBridgeAsync() => throw new NotImplementedException();
-    public Task RemoveBridgeAsync() => throw new NotImplementedException();
+    private async Task OnMessageAsync(ServerEnvelope envelope)
+    {
+        if (envelope.Type == "caption")
+        {
+            var text = envelope.Payload.GetProperty("text").GetString() ?? "";
+            var simulated = envelope.Payload.GetProperty("simulated").GetBoolean();
+            CaptionReceived?.Invoke(text, simulated);
+            // Real captions are OBS's to show; simulated ones stay on the Transcription page.
+            if (!simulated) await _bridge.SendAsync(new { type = "caption", text });
+        }
+    }
     public Task RunTestAsync() => throw new NotImplementedException();
     public Task StartBenchmarkAsync() => throw new NotImplementedException();
     public Task StopBenchmarkAsync(string reason) => throw new NotImplementedException();
@@ -238,7 +252,10 @@ public sealed class CompanionRuntime : IAsyncDisposable
         lock (_stateGate)
         {
             state = change(State);
-            State = state = state with { Health = state.Connected && state.ObsConnected && state.ObsBridgeInstalled && !state.ObsBridgeUpdateAvailable ? TrayHealth.Ready : TrayHealth.Degraded };
+            var ready = state.Connected && state.ObsConnected && state.ObsBridgeInstalled && !state.ObsBridgeUpdateAvailable;
+            // Captions reach viewers only while OBS streams with transcription on and a source chosen.
+            var operating = ready && state.ObsStreaming && _settings.Current.TranscriptionEnabled && _settings.Current.PrimarySourceUuid is not null;
+            State = state = state with { Health = operating ? TrayHealth.Operating : ready ? TrayHealth.Ready : TrayHealth.Degraded };
         }
         StateChanged?.Invoke(state);
     }
@@ -261,5 +278,6 @@ public sealed class CompanionRuntime : IAsyncDisposable
         _lifetime.Cancel();
         _reconnect?.Cancel();
         await DisconnectAsync();
+        await _bridge.DisposeAsync();
     }
 }

@@ -3,6 +3,7 @@
 // routes under /plugins/<plugin id>/, and shows what it knows on its root page. Paired devices are
 // kept in its folder (PRISALIN_STANDIN_DIR, else a temp folder) so a restart keeps them.
 // Start: dotnet run --project stubs/PrisalinServer -- --urls http://127.0.0.1:5080
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -167,10 +168,16 @@ internal sealed class ServerState(string folder, TextWriter console)
     }
 }
 
-/// <summary>One companion connection: the hello handshake, pings and the audio frames it sends.</summary>
+/// <summary>
+/// One companion connection: the hello handshake, pings, OBS's state and the audio frames, which
+/// are answered with captions made from the frames themselves (no speech recognition).
+/// </summary>
 internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socket)
 {
+    private const int FramesPerCaption = 62;
     private long _audioFrames;
+    private bool _obsStreaming;
+    private double _levelSum;
 
     public Guid Id => id;
     public string DeviceId => deviceId;
@@ -185,11 +192,42 @@ internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socke
         {
             if (frame.Binary)
             {
-                Interlocked.Increment(ref _audioFrames);
+                await OnAudioAsync(frame.Body, cancellationToken);
                 continue;
             }
-            if (Frames.Type(frame.Body) == "ping") await SendAsync("pong", new { }, cancellationToken);
+            using var json = JsonDocument.Parse(frame.Body);
+            var payload = json.RootElement.GetProperty("payload");
+            switch (json.RootElement.GetProperty("type").GetString())
+            {
+                case "ping":
+                    await SendAsync("pong", new { }, cancellationToken);
+                    break;
+                case "obs_state":
+                    _obsStreaming = payload.GetProperty("streaming").GetBoolean();
+                    break;
+            }
         }
+    }
+
+    /// <summary>Counts frames stamped with this session; every second of audio becomes a caption.</summary>
+    private async Task OnAudioAsync(byte[] frame, CancellationToken cancellationToken)
+    {
+        if (frame.Length < ProtocolV1.AudioHeaderBytes || new Guid(frame.AsSpan(20, 16), bigEndian: true) != id) return;
+        var count = Interlocked.Increment(ref _audioFrames);
+        _levelSum += Level(frame.AsSpan(ProtocolV1.AudioHeaderBytes));
+        if (count % FramesPerCaption != 0) return;
+        var captured = TimeSpan.FromMicroseconds(BinaryPrimitives.ReadUInt64LittleEndian(frame.AsSpan(12)));
+        var text = $"Heard {FramesPerCaption} frames up to frame {BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(8))} at {_levelSum / FramesPerCaption:0} dBFS, captured at {captured:hh\\:mm\\:ss\\.f}";
+        _levelSum = 0;
+        await SendAsync("caption", new { text, simulated = !_obsStreaming, final = true }, cancellationToken);
+    }
+
+    /// <summary>The RMS level of 16-bit PCM in dBFS, floored at -60.</summary>
+    internal static double Level(ReadOnlySpan<byte> pcm)
+    {
+        double sum = 0;
+        for (var index = 0; index + 1 < pcm.Length; index += 2) sum += Math.Pow(BinaryPrimitives.ReadInt16LittleEndian(pcm[index..]), 2);
+        return sum == 0 ? -60 : Math.Max(-60, 20 * Math.Log10(Math.Sqrt(sum / (pcm.Length / 2)) / 32768));
     }
 
     public Task SendAsync(string type, object payload, CancellationToken cancellationToken) =>

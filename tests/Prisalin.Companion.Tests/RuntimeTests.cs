@@ -1,5 +1,10 @@
+using System.Buffers.Binary;
+using System.IO.Pipes;
+using System.Text.Json;
 using Prisalin.Companion.Abstractions;
 using Prisalin.Companion.App;
+using Prisalin.Companion.Protocol;
+using Prisalin.Companion.Transcription;
 using Prisalin.StandIn;
 
 namespace Prisalin.Companion.Tests;
@@ -21,11 +26,11 @@ public sealed class RuntimeTests
     }
 
     [Fact]
-    public async Task Runtime_PairsFromThePackageConnectsAndForgets()
+    public async Task Runtime_PairsConnectsBridgesObsAudioAndForgets()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         await using var server = await PrisalinServer.Start(["--urls", "http://127.0.0.1:0", "--PRISALIN_STANDIN_DIR", folder], TextWriter.Null);
-        await using var runtime = NewRuntime(out _);
+        await using var runtime = NewRuntime(out var paths);
         await runtime.InitializeAsync();
 
         await runtime.PairAsync(Path.Combine(folder, "pairing-package.json"));
@@ -35,6 +40,35 @@ public sealed class RuntimeTests
         Assert.Contains("\"count\":1", (await transport.PostJsonAsync("events", new { sequence = 1 })).Body);
         await Assert.ThrowsAsync<ArgumentException>(() => transport.PostJsonAsync("../prisalin_overlay/events", new { }));
         Assert.Contains("already used", (await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.PairAsync(Path.Combine(folder, "pairing-package.json")))).Message);
+
+        var sources = new TaskCompletionSource<IReadOnlyList<ObsSource>>();
+        runtime.ObsSourcesChanged += list => { if (list.Count > 0) sources.TrySetResult(list); };
+        await using var obs = new NamedPipeClientStream(".", "Prisalin.Companion.ObsBridge.v1." + ObsBridgeIdentity.CurrentUserHash(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        await obs.ConnectAsync(5_000);
+        await ObsBridgePipe.WriteAsync(obs, new { type = "hello", bridge_version = "1.0.0", obs_version = "31.0.0", process_id = 42 }, default);
+        var mic = Guid.NewGuid();
+        await ObsBridgePipe.WriteAsync(obs, new { type = "source_list", sources = new[] { new { uuid = mic.ToString(), name = "Mic", active = true, missing = false } } }, default);
+        var source = Assert.Single(await sources.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        var selecting = runtime.SelectSourceAsync(source);
+        var length = new byte[4];
+        await obs.ReadExactlyAsync(length);
+        var request = new byte[BinaryPrimitives.ReadUInt32LittleEndian(length)];
+        await obs.ReadExactlyAsync(request);
+        var requestJson = JsonDocument.Parse(request).RootElement;
+        Assert.Equal(mic.ToString(), requestJson.GetProperty("payload").GetProperty("uuid").GetString());
+        await ObsBridgePipe.WriteAsync(obs, new { type = "selection_state", request_id = requestJson.GetProperty("request_id").GetString() }, default);
+        await selecting;
+        var saved = new CompanionSettingsStore(paths.SettingsPath);
+        await saved.LoadAsync();
+        Assert.Equal((mic.ToString(), "Mic", true), (saved.Current.PrimarySourceUuid, saved.Current.PrimarySourceName, runtime.State.ObsConnected));
+
+        var frame = ProtocolV1.EncodeAudio(new AudioFrame(Guid.Empty, mic, 7, 0, true, false, new byte[512]));
+        BinaryPrimitives.WriteUInt32LittleEndian(length, (uint)frame.Length);
+        await obs.WriteAsync(length);
+        await obs.WriteAsync(frame);
+        using var http = new HttpClient();
+        for (var tries = 0; tries < 50 && !(await http.GetStringAsync(runtime.State.Host)).Contains(": 1 audio frames"); tries++) await Task.Delay(100);
+        Assert.Contains(": 1 audio frames", await http.GetStringAsync(runtime.State.Host));
 
         await runtime.ForgetDeviceAsync();
         Assert.Equal(("Setup required", false), (runtime.State.Summary, runtime.CreatePluginTransport("now_playing").IsAuthenticated));
@@ -52,5 +86,20 @@ public sealed class RuntimeTests
         stop.Cancel();
         await run;
         Assert.Equal([CompanionPluginLiveState.WaitingForPairing, CompanionPluginLiveState.Stopped], states);
+    }
+
+    [Fact]
+    public async Task Bridge_InstallsDetectsAnUpdateAndRemoves()
+    {
+        await using var runtime = NewRuntime(out var paths);
+        await runtime.InstallBridgeAsync();
+        Assert.Equal((true, false, runtime.State.ObsBridgeBundledVersion), (runtime.State.ObsBridgeInstalled, runtime.State.ObsBridgeUpdateAvailable, runtime.State.ObsBridgeInstalledVersion));
+
+        await File.WriteAllTextAsync(Path.Combine(paths.BridgeDirectory, "version.txt"), "0.9.0");
+        await using var restarted = new CompanionRuntime(paths, new CompanionSettingsStore(paths.SettingsPath));
+        await restarted.InitializeAsync();
+        Assert.True(restarted.State.ObsBridgeUpdateAvailable);
+        await restarted.RemoveBridgeAsync();
+        Assert.Equal((false, false), (restarted.State.ObsBridgeInstalled, Directory.Exists(paths.BridgeDirectory)));
     }
 }
