@@ -17,7 +17,6 @@ public sealed partial class CompanionRuntime
     {
         await _settings.SaveAsync(_settings.Current with { PrimarySourceUuid = source.Uuid, PrimarySourceName = source.Name });
         Log("source_selected", $"Primary source set to {source.Name}.");
-        UpdateState(state => state);
         await _bridge.RequestAsync("select_source", new { uuid = source.Uuid, name = source.Name }, TimeSpan.FromSeconds(5));
     }
 
@@ -136,7 +135,7 @@ public sealed partial class CompanionRuntime
         var source = new Guid(frame.Span.Slice(36, 16), bigEndian: true);
         if (!Guid.TryParse(_settings.Current.PrimarySourceUuid, out var primary) || source != primary) return Task.CompletedTask;
         VoiceLevelChanged?.Invoke(LevelDbfs(frame.Span[ProtocolHeaderBytes..]));
-        if (_settings.Current.TranscriptionEnabled) _socket?.QueueBridgeAudio(frame);
+        if (_settings.Current.TranscriptionEnabled && _socket?.QueueBridgeAudio(frame) == true) Interlocked.Increment(ref _framesSent);
         return Task.CompletedTask;
     }
 

@@ -35,6 +35,8 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
         _bridgeTarget = Environment.GetEnvironmentVariable("PRISALIN_OBS_PLUGIN_DIR") is { Length: > 0 } target ? target : paths.BridgeDirectory;
         _bridge = new ObsBridgePipe(ObsBridgeIdentity.CurrentUserHash(), OnBridgeMessageAsync, OnBridgeAudioAsync);
         _bridge.ConnectionChanged += OnBridgeConnectionChanged;
+        // The source, the transcription switch and a saved pass all feed Health and PathTestValid.
+        settings.Changed += _ => UpdateState(state => state);
     }
 
     internal static HttpClient Http { get; } = new();
@@ -198,8 +200,10 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
 
     private async Task OnMessageAsync(ServerEnvelope envelope)
     {
+        if (envelope.Type == "benchmark_word") OnBenchmarkWord(envelope.Payload);
         if (envelope.Type == "caption")
         {
+            Interlocked.Increment(ref _captionsReceived);
             var text = envelope.Payload.GetProperty("text").GetString() ?? "";
             var simulated = envelope.Payload.GetProperty("simulated").GetBoolean();
             CaptionReceived?.Invoke(text, simulated);
@@ -207,9 +211,6 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             if (!simulated) await _bridge.SendAsync(new { type = "caption", text });
         }
     }
-    public Task RunTestAsync() => throw new NotImplementedException();
-    public Task StartBenchmarkAsync() => throw new NotImplementedException();
-    public Task StopBenchmarkAsync(string reason) => throw new NotImplementedException();
     public Task StartStreamTestAsync() => throw new NotImplementedException();
     public Task StopStreamTestAsync(string reason) => throw new NotImplementedException();
     public Task RepairStreamTestRecoveryAsync() => throw new NotImplementedException();
@@ -255,7 +256,16 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             var ready = state.Connected && state.ObsConnected && state.ObsBridgeInstalled && !state.ObsBridgeUpdateAvailable;
             // Captions reach viewers only while OBS streams with transcription on and a source chosen.
             var operating = ready && state.ObsStreaming && _settings.Current.TranscriptionEnabled && _settings.Current.PrimarySourceUuid is not null;
-            State = state = state with { Health = operating ? TrayHealth.Operating : ready ? TrayHealth.Ready : TrayHealth.Degraded };
+            var passedAt = _settings.Current.PathTestPassedAt;
+            var valid = passedAt is not null && _settings.Current.PathTestFingerprint == PathTestFingerprint(state);
+            State = state = state with
+            {
+                Health = operating ? TrayHealth.Operating : ready ? TrayHealth.Ready : TrayHealth.Degraded,
+                PathTestValid = valid,
+                PathTestDetail = valid ? $"Passed {passedAt!.Value.LocalDateTime:g}; the result holds while the setup stays unchanged."
+                    : passedAt is not null ? "The setup changed since the last pass; run the test again."
+                    : new CompanionState().PathTestDetail,
+            };
         }
         StateChanged?.Invoke(state);
     }
@@ -275,6 +285,8 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // QuitWarning promises that quitting ends a running benchmark as aborted.
+        await StopBenchmarkAsync("aborted");
         _lifetime.Cancel();
         _reconnect?.Cancel();
         await DisconnectAsync();

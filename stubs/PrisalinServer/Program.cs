@@ -175,9 +175,13 @@ internal sealed class ServerState(string folder, TextWriter console)
 internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socket)
 {
     private const int FramesPerCaption = 62;
+    private static readonly string[] Words = ["alpha", "bravo", "charlie", "delta", "echo", "foxtrot", "golf", "hotel", "india", "juliett", "kilo", "lima"];
+    private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     private long _audioFrames;
     private bool _obsStreaming;
     private double _levelSum;
+    private string? _benchmarkId;
+    private (double Received, double Captured)? _benchmarkStart;
 
     public Guid Id => id;
     public string DeviceId => deviceId;
@@ -205,6 +209,13 @@ internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socke
                 case "obs_state":
                     _obsStreaming = payload.GetProperty("streaming").GetBoolean();
                     break;
+                case "benchmark_start":
+                    (_benchmarkId, _benchmarkStart) = (payload.GetProperty("benchmark_id").GetString(), null);
+                    break;
+                case "benchmark_end":
+                    Console.WriteLine($"Benchmark {_benchmarkId} ended: {payload.GetProperty("reason").GetString()}");
+                    _benchmarkId = null;
+                    break;
             }
         }
     }
@@ -214,12 +225,28 @@ internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socke
     {
         if (frame.Length < ProtocolV1.AudioHeaderBytes || new Guid(frame.AsSpan(20, 16), bigEndian: true) != id) return;
         var count = Interlocked.Increment(ref _audioFrames);
-        _levelSum += Level(frame.AsSpan(ProtocolV1.AudioHeaderBytes));
+        var level = Level(frame.AsSpan(ProtocolV1.AudioHeaderBytes));
+        _levelSum += level;
+        if (_benchmarkId is { } benchmark && count % 8 == 0) await SendWordAsync(benchmark, frame, level, count % 16 == 0, cancellationToken);
         if (count % FramesPerCaption != 0) return;
         var captured = TimeSpan.FromMicroseconds(BinaryPrimitives.ReadUInt64LittleEndian(frame.AsSpan(12)));
         var text = $"Heard {FramesPerCaption} frames up to frame {BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(8))} at {_levelSum / FramesPerCaption:0} dBFS, captured at {captured:hh\\:mm\\:ss\\.f}";
         _levelSum = 0;
         await SendAsync("caption", new { text, simulated = !_obsStreaming, final = true }, cancellationToken);
+    }
+
+    /// <summary>
+    /// A benchmark word every 8 frames, final every 16: its latency is how much later than its
+    /// capture it arrived, against the first frame of the benchmark, and its confidence its level.
+    /// </summary>
+    private Task SendWordAsync(string benchmark, byte[] frame, double level, bool final, CancellationToken cancellationToken)
+    {
+        var received = _clock.Elapsed.TotalMilliseconds;
+        var captured = BinaryPrimitives.ReadUInt64LittleEndian(frame.AsSpan(12)) / 1000.0;
+        _benchmarkStart ??= (received, captured);
+        var latency = Math.Max(0, received - _benchmarkStart.Value.Received - (captured - _benchmarkStart.Value.Captured)) + 16;
+        var text = Words[BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(8)) / 16 % Words.Length];
+        return SendAsync("benchmark_word", new { benchmark_id = benchmark, text, latency_ms = latency, confidence = Math.Clamp((level + 60) / 60, 0, 1), final }, cancellationToken);
     }
 
     /// <summary>The RMS level of 16-bit PCM in dBFS, floored at -60.</summary>

@@ -102,4 +102,47 @@ public sealed class RuntimeTests
         await restarted.RemoveBridgeAsync();
         Assert.Equal((false, false), (restarted.State.ObsBridgeInstalled, Directory.Exists(paths.BridgeDirectory)));
     }
+
+    [Fact]
+    public async Task PathTest_AFailedStageBlocksTheRestAndSavesNoPass()
+    {
+        await using var runtime = NewRuntime(out var paths);
+        await runtime.RunTestAsync();
+        Assert.Equal([TestStageState.Failed, .. Enumerable.Repeat(TestStageState.Blocked, 5)], runtime.TestStages.Select(stage => stage.State));
+        Assert.False(File.Exists(paths.SettingsPath));
+        Assert.False(runtime.State.TestRunning);
+    }
+
+    [Fact]
+    public async Task PathTest_ASavedPassHoldsUntilTheSourceChanges()
+    {
+        NewRuntime(out var paths);
+        var settings = new CompanionSettingsStore(paths.SettingsPath);
+        await using var runtime = new CompanionRuntime(paths, settings);
+        await settings.SaveAsync(new CompanionSettings(PrimarySourceUuid: "mic"));
+        await settings.SaveAsync(settings.Current with { PathTestPassedAt = DateTimeOffset.Now, PathTestFingerprint = runtime.PathTestFingerprint(runtime.State) });
+        Assert.True(runtime.State.PathTestValid);
+        await settings.SaveAsync(settings.Current with { PrimarySourceUuid = "desktop" });
+        Assert.Equal((false, "The setup changed since the last pass; run the test again."), (runtime.State.PathTestValid, runtime.State.PathTestDetail));
+    }
+
+    [Theory]
+    [InlineData(new double[0], 0, null, null, null)]
+    [InlineData(new double[] { 7 }, 1, 7.0, 7.0, 7.0)]
+    [InlineData(new double[] { 5, 1, 3 }, 3, 1.0, 3.0, 5.0)]
+    [InlineData(new double[] { 4, 1, 3, 2 }, 4, 1.0, 2.5, 4.0)]
+    public void Statistics_OnKnownValues(double[] values, int count, double? low, double? median, double? high)
+    {
+        var statistics = CompanionRuntime.Statistics(values);
+        Assert.Equal((count, low, median, high), (statistics.Count, statistics.LowOnePercentAverage, statistics.Median, statistics.HighOnePercentAverage));
+        Assert.Equal((low, high, high), (statistics.Minimum, statistics.Maximum, statistics.P99));
+        Assert.Equal(values.Length == 0 ? null : values.Average(), statistics.Average);
+    }
+
+    [Fact]
+    public void Statistics_TakeOnePercentAtBothEnds()
+    {
+        var statistics = CompanionRuntime.Statistics(Enumerable.Range(1, 200).Select(value => (double)value));
+        Assert.Equal((1.5, 199.5, 198.0), (statistics.LowOnePercentAverage, statistics.HighOnePercentAverage, statistics.P99));
+    }
 }
