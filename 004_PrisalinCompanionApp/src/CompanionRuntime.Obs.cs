@@ -88,6 +88,7 @@ public sealed partial class CompanionRuntime
         {
             case "hello":
                 _obsVersion = message.GetProperty("obs_version").GetString() ?? "unknown";
+                await OnObsProcessAsync(message.GetProperty("process_id").GetInt32());
                 UpdateState(state => state with { ObsConnected = true, ObsBridgeLoadedVersion = message.GetProperty("bridge_version").GetString() });
                 RefreshBridgeState();
                 Log("obs_hello", $"OBS {_obsVersion} with bridge {State.ObsBridgeLoadedVersion}, process {message.GetProperty("process_id").GetInt32()}.");
@@ -106,6 +107,18 @@ public sealed partial class CompanionRuntime
             case "obs_state":
                 UpdateState(state => state with { ObsStreaming = message.GetProperty("streaming").GetBoolean(), ObsRecording = message.GetProperty("recording").GetBoolean() });
                 await SendObsStateAsync();
+                break;
+            case "stream_test_service_state" when message.GetProperty("state").GetString() == "running":
+                UpdateState(state => state with { StreamTestRunning = true, StreamTestSessionId = message.GetProperty("session_id").GetString(), StreamTestDetail = "The private stream test is running." });
+                break;
+            case "stream_test_metrics":
+                UpdateState(state => state with
+                {
+                    StreamTestBitrateKbps = message.GetProperty("bitrate_kbps").GetDouble(),
+                    StreamTestDroppedFrames = message.GetProperty("dropped_frames").GetInt64(),
+                    StreamTestTotalFrames = message.GetProperty("total_frames").GetInt64(),
+                    StreamTestCongestion = message.GetProperty("congestion").GetDouble(),
+                });
                 break;
             case "health":
                 Log("obs_health", message.ToString());

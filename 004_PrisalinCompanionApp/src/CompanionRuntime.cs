@@ -60,6 +60,15 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
         await _settings.LoadAsync(cancellationToken);
         Log("companion_started", $"Prisalin Companion {CompanionVersion} started.");
         RefreshBridgeState();
+        if (File.Exists(RestorePath) || _settings.Current.StreamTestObsRestartRequired)
+        {
+            UpdateState(state => state with
+            {
+                StreamTestRecoveryRequired = File.Exists(RestorePath),
+                StreamTestObsRestartRequired = _settings.Current.StreamTestObsRestartRequired,
+                StreamTestDetail = File.Exists(RestorePath) ? "A private stream test did not finish; Repair restores OBS's streaming service." : state.StreamTestDetail,
+            });
+        }
         _bridge.Start();
         try
         {
@@ -90,7 +99,11 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
         else OpenWithShell(Credential.Host);
     }
 
-    public void OpenStreamTestingWebUi() => throw new NotImplementedException();
+    public void OpenStreamTestingWebUi()
+    {
+        if (Credential is null) Log("webui_unavailable", "Pair Prisalin Companion to open stream testing.");
+        else OpenWithShell(new Uri(new Uri(Credential.Host), "stream-testing").ToString());
+    }
 
     /// <summary>Exchanges the package for a credential, keeps it and connects with it.</summary>
     public async Task PairAsync(string packagePath)
@@ -211,9 +224,6 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             if (!simulated) await _bridge.SendAsync(new { type = "caption", text });
         }
     }
-    public Task StartStreamTestAsync() => throw new NotImplementedException();
-    public Task StopStreamTestAsync(string reason) => throw new NotImplementedException();
-    public Task RepairStreamTestRecoveryAsync() => throw new NotImplementedException();
     public Task CheckForUpdatesAsync() => throw new NotImplementedException();
     public Task ApplyUpdateAsync() => throw new NotImplementedException();
 
@@ -285,11 +295,30 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // QuitWarning promises that quitting ends a running benchmark as aborted.
+        // QuitWarning promises that quitting ends a running benchmark as aborted and stops a stream
+        // test with the saved service restored.
         await StopBenchmarkAsync("aborted");
+        if (State.StreamTestRunning)
+        {
+            try
+            {
+                await StopStreamTestAsync("companion_exit");
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException)
+            {
+                // The restore record stays, so the next start offers the repair.
+            }
+        }
         _lifetime.Cancel();
         _reconnect?.Cancel();
         await DisconnectAsync();
-        await _bridge.DisposeAsync();
+        try
+        {
+            await _bridge.DisposeAsync();
+        }
+        catch (IOException)
+        {
+            // OBS closing its end while the pipe shuts down is no failure of the shutdown.
+        }
     }
 }

@@ -3,10 +3,13 @@
 // companion's obs-bridge folder) it connects to the companion's bridge pipe, reports its sources
 // and state, answers requests, shows the captions it is sent, and streams the selected source's
 // audio in real time: a 16 kHz mono 16-bit WAV file named by PRISALIN_OBS_WAV, else a tone whose
-// loudness rises and falls. Commands on its console: stream, record, drop, quit.
+// loudness rises and falls. It keeps its streaming service in its own folder (as OBS keeps its
+// profile); a private stream test switches it, pushes test data to the ingest and reports metrics
+// measured from those sends, and restores it as asked. Commands: stream, record, drop, quit.
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Prisalin.Companion.Protocol;
 using Prisalin.Companion.Transcription;
 
@@ -30,7 +33,10 @@ internal sealed class ObsStandIn(string pluginFolder, string? wavPath)
         ("a1c94e3b-2f7d-4d85-b6e0-3c9f8a1d5e03", "Music Player", false, false),
         ("e7f21b6c-8a34-4c9d-a1b5-6d2e9f0c4a04", "Old Headset", false, true),
     ];
+    private static readonly string ServicePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio-standin", "service.json");
     private readonly SemaphoreSlim _writeLock = new(1, 1);
+    private JsonNode _service = File.Exists(ServicePath) ? JsonNode.Parse(File.ReadAllText(ServicePath))! : new JsonObject { ["service"] = "Twitch", ["server"] = "rtmp://live.twitch.tv/app", ["key"] = "live_standin_key" };
+    private CancellationTokenSource? _testStream;
     private NamedPipeClientStream? _pipe;
     private string? _selected;
     private bool _streaming;
@@ -121,7 +127,61 @@ internal sealed class ObsStandIn(string pluginFolder, string? wavPath)
                 case "caption":
                     Console.WriteLine($"[caption] {root.GetProperty("text").GetString()}");
                     break;
+                case "stream_test_prepare":
+                    await SendAsync(new { type = "stream_test_service_state", request_id = requestId, state = "saved", service = _service });
+                    break;
+                case "stream_test_start":
+                    var payload = root.GetProperty("payload");
+                    SetService(new JsonObject { ["service"] = "Prisalin private test", ["server"] = payload.GetProperty("server").GetString(), ["key"] = payload.GetProperty("key").GetString() });
+                    _streaming = true;
+                    _testStream = new CancellationTokenSource();
+                    _ = PushTestStreamAsync(_service["server"] + "/" + _service["key"], _testStream.Token);
+                    await SendAsync(new { type = "stream_test_service_state", request_id = requestId, state = "running", session_id = payload.GetProperty("session_id").GetString() });
+                    await SendStateAsync();
+                    break;
+                case "stream_test_stop":
+                    _testStream?.Cancel();
+                    _streaming = false;
+                    SetService(JsonNode.Parse(root.GetProperty("payload").GetProperty("service").GetRawText())!);
+                    await SendAsync(new { type = "stream_test_service_state", request_id = requestId, state = "restored", service = _service });
+                    await SendStateAsync();
+                    break;
             }
+        }
+    }
+
+    private void SetService(JsonNode service)
+    {
+        _service = service;
+        Directory.CreateDirectory(Path.GetDirectoryName(ServicePath)!);
+        File.WriteAllText(ServicePath, service.ToJsonString());
+        Console.WriteLine($"Streaming service: {service.ToJsonString()}");
+    }
+
+    /// <summary>
+    /// Sends about 2.5 Mbit/s of test data to the ingest each second and reports what the sends
+    /// achieved: frames that did not fit in the second they belonged to count as dropped.
+    /// </summary>
+    private async Task PushTestStreamAsync(string ingest, CancellationToken cancellationToken)
+    {
+        using var http = new HttpClient();
+        long total = 0, dropped = 0;
+        try
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                var chunk = new byte[280_000 + Random.Shared.Next(70_000)];
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                var sent = (await http.PostAsync(ingest, new ByteArrayContent(chunk), cancellationToken)).IsSuccessStatusCode;
+                var seconds = clock.Elapsed.TotalSeconds;
+                total += 30;
+                dropped += sent ? Math.Max(0, (long)((seconds - 1) * 30)) : 30;
+                await SendAsync(new { type = "stream_test_metrics", bitrate_kbps = sent ? chunk.Length * 8 / 1000.0 / Math.Max(1, seconds) : 0, dropped_frames = dropped, total_frames = total, congestion = Math.Min(1, seconds) });
+                await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, 1 - seconds)), cancellationToken);
+            }
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or HttpRequestException)
+        {
         }
     }
 

@@ -31,6 +31,10 @@ public static class PrisalinServer
         app.MapGet("/", state.RootPage);
         app.MapPost("/pair", state.ExchangeAsync);
         app.MapGet("/plugins/prisalin_transcription/live", state.CompanionSocketAsync);
+        app.MapPost("/plugins/prisalin_transcription/stream-test/start", state.StartStreamTest);
+        app.MapPost("/plugins/prisalin_transcription/stream-test/end", state.EndStreamTestAsync);
+        app.MapPost("/ingest/{key}", state.IngestAsync);
+        app.MapGet("/stream-testing", state.StreamTestingPage);
         app.MapPost("/plugins/{pluginId}/{**path}", state.PluginPostAsync);
         app.MapGet("/plugins/{pluginId}/{**path}", state.PluginSocketAsync);
         await app.StartAsync();
@@ -45,6 +49,7 @@ internal sealed class ServerState(string folder, TextWriter console)
     private readonly ConcurrentDictionary<string, string> _devices = Load(folder);
     private readonly ConcurrentDictionary<string, long> _pluginMessages = new();
     private readonly ConcurrentDictionary<Guid, CompanionSession> _sessions = new();
+    private readonly ConcurrentDictionary<string, StreamTest> _streamTests = new();
     private string _token = "";
     private long _expiresAt;
     private bool _tokenUsed;
@@ -158,6 +163,45 @@ internal sealed class ServerState(string folder, TextWriter console)
         }
     }
 
+    /// <summary>A private stream test session with its own ingest key.</summary>
+    public IResult StartStreamTest(HttpRequest request)
+    {
+        if (Authorize(request) is not { } deviceId) return Results.Unauthorized();
+        var test = new StreamTest(Guid.NewGuid().ToString("N"), Convert.ToHexString(RandomNumberGenerator.GetBytes(12)), deviceId, DateTimeOffset.Now);
+        _streamTests[test.Id] = test;
+        console.WriteLine($"Stream test {test.Id} started for {deviceId}");
+        return Results.Json(new { session_id = test.Id, ingest_url = Host + "/ingest", stream_key = test.Key });
+    }
+
+    public async Task<IResult> EndStreamTestAsync(HttpRequest request)
+    {
+        if (Authorize(request) is null) return Results.Unauthorized();
+        using var body = await JsonDocument.ParseAsync(request.Body);
+        if (!_streamTests.TryGetValue(body.RootElement.GetProperty("session_id").GetString() ?? "", out var test)) return Results.NotFound();
+        (test.EndedAt, test.Reason) = (DateTimeOffset.Now, body.RootElement.GetProperty("reason").GetString());
+        console.WriteLine($"Stream test {test.Id} ended: {test.Reason}, {test.Bytes} bytes received");
+        return Results.Json(new { ended = true });
+    }
+
+    /// <summary>The test stream's data, counted for the session whose key it carries.</summary>
+    public async Task<IResult> IngestAsync(HttpRequest request, string key)
+    {
+        if (_streamTests.Values.FirstOrDefault(test => test.Key == key && test.EndedAt is null) is not { } test) return Results.NotFound();
+        var buffer = new byte[65536];
+        for (int read; (read = await request.Body.ReadAsync(buffer)) > 0;) Interlocked.Add(ref test.Bytes, read);
+        return Results.Ok();
+    }
+
+    public IResult StreamTestingPage()
+    {
+        var html = new StringBuilder("<!doctype html><title>Stream testing (stand-in)</title><h1>Private stream tests</h1><ul>");
+        foreach (var test in _streamTests.Values.OrderBy(test => test.StartedAt))
+        {
+            html.Append($"<li>{test.Id}: started {test.StartedAt:T}, {test.Bytes / 1024} KiB received, {(test.EndedAt is { } ended ? $"ended {ended:T} ({test.Reason})" : "running")}</li>");
+        }
+        return Results.Content(html.Append("</ul>").ToString(), "text/html");
+    }
+
     public IResult RootPage()
     {
         var html = new StringBuilder("<!doctype html><title>Prisalin (stand-in)</title><h1>Prisalin</h1>");
@@ -259,6 +303,17 @@ internal sealed class CompanionSession(Guid id, string deviceId, WebSocket socke
 
     public Task SendAsync(string type, object payload, CancellationToken cancellationToken) =>
         socket.SendAsync(ProtocolV1.EncodeEnvelope(type, payload, id), WebSocketMessageType.Text, true, cancellationToken);
+}
+
+internal sealed class StreamTest(string id, string key, string deviceId, DateTimeOffset startedAt)
+{
+    public long Bytes;
+    public string Id => id;
+    public string Key => key;
+    public string DeviceId => deviceId;
+    public DateTimeOffset StartedAt => startedAt;
+    public DateTimeOffset? EndedAt { get; set; }
+    public string? Reason { get; set; }
 }
 
 internal sealed record Frame(bool Binary, byte[] Body);

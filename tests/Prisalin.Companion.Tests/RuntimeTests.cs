@@ -43,18 +43,12 @@ public sealed class RuntimeTests
 
         var sources = new TaskCompletionSource<IReadOnlyList<ObsSource>>();
         runtime.ObsSourcesChanged += list => { if (list.Count > 0) sources.TrySetResult(list); };
-        await using var obs = new NamedPipeClientStream(".", "Prisalin.Companion.ObsBridge.v1." + ObsBridgeIdentity.CurrentUserHash(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        await obs.ConnectAsync(5_000);
-        await ObsBridgePipe.WriteAsync(obs, new { type = "hello", bridge_version = "1.0.0", obs_version = "31.0.0", process_id = 42 }, default);
+        await using var obs = await ConnectObsAsync(runtime);
         var mic = Guid.NewGuid();
         await ObsBridgePipe.WriteAsync(obs, new { type = "source_list", sources = new[] { new { uuid = mic.ToString(), name = "Mic", active = true, missing = false } } }, default);
         var source = Assert.Single(await sources.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         var selecting = runtime.SelectSourceAsync(source);
-        var length = new byte[4];
-        await obs.ReadExactlyAsync(length);
-        var request = new byte[BinaryPrimitives.ReadUInt32LittleEndian(length)];
-        await obs.ReadExactlyAsync(request);
-        var requestJson = JsonDocument.Parse(request).RootElement;
+        var requestJson = await ReadRequestAsync(obs);
         Assert.Equal(mic.ToString(), requestJson.GetProperty("payload").GetProperty("uuid").GetString());
         await ObsBridgePipe.WriteAsync(obs, new { type = "selection_state", request_id = requestJson.GetProperty("request_id").GetString() }, default);
         await selecting;
@@ -63,6 +57,7 @@ public sealed class RuntimeTests
         Assert.Equal((mic.ToString(), "Mic", true), (saved.Current.PrimarySourceUuid, saved.Current.PrimarySourceName, runtime.State.ObsConnected));
 
         var frame = ProtocolV1.EncodeAudio(new AudioFrame(Guid.Empty, mic, 7, 0, true, false, new byte[512]));
+        var length = new byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(length, (uint)frame.Length);
         await obs.WriteAsync(length);
         await obs.WriteAsync(frame);
@@ -72,6 +67,88 @@ public sealed class RuntimeTests
 
         await runtime.ForgetDeviceAsync();
         Assert.Equal(("Setup required", false), (runtime.State.Summary, runtime.CreatePluginTransport("now_playing").IsAuthenticated));
+    }
+
+    /// <summary>Plays OBS's side of the bridge pipe: hello and its streaming state.</summary>
+    private static async Task<NamedPipeClientStream> ConnectObsAsync(CompanionRuntime runtime, int processId = 42, bool streaming = false)
+    {
+        var obs = new NamedPipeClientStream(".", "Prisalin.Companion.ObsBridge.v1." + ObsBridgeIdentity.CurrentUserHash(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        await obs.ConnectAsync(5_000);
+        await ObsBridgePipe.WriteAsync(obs, new { type = "hello", bridge_version = "1.0.0", obs_version = "31.0.0", process_id = processId }, default);
+        await ObsBridgePipe.WriteAsync(obs, new { type = "obs_state", streaming, recording = false }, default);
+        await WaitForAsync(runtime, state => state.ObsConnected && state.ObsStreaming == streaming);
+        return obs;
+    }
+
+    private static async Task<JsonElement> ReadRequestAsync(Stream obs)
+    {
+        var length = new byte[4];
+        await obs.ReadExactlyAsync(length);
+        var request = new byte[BinaryPrimitives.ReadUInt32LittleEndian(length)];
+        await obs.ReadExactlyAsync(request);
+        return JsonDocument.Parse(request).RootElement;
+    }
+
+    /// <summary>Answers the companion's stream_test_stop with the service it asked for, as OBS does.</summary>
+    private static async Task<string> RestoreAsObsAsync(Stream obs)
+    {
+        var stop = await ReadRequestAsync(obs);
+        Assert.Equal("stream_test_stop", stop.GetProperty("type").GetString());
+        await ObsBridgePipe.WriteAsync(obs, new { type = "stream_test_service_state", request_id = stop.GetProperty("request_id").GetString(), state = "restored", service = stop.GetProperty("payload").GetProperty("service") }, default);
+        return stop.GetProperty("payload").GetProperty("service").GetRawText();
+    }
+
+    [Fact]
+    public async Task StreamTest_RefusedWhileObsStreams()
+    {
+        await using var runtime = NewRuntime(out _);
+        await runtime.InitializeAsync();
+        await using var obs = await ConnectObsAsync(runtime, streaming: true);
+        await Assert.ThrowsAsync<InvalidOperationException>(runtime.StartStreamTestAsync);
+        Assert.StartsWith("Stop streaming and recording in OBS first", runtime.State.StreamTestDetail);
+    }
+
+    [Fact]
+    public async Task StreamTest_StartThenStopRestoresTheOriginalService()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        await using var server = await PrisalinServer.Start(["--urls", "http://127.0.0.1:0", "--PRISALIN_STANDIN_DIR", folder], TextWriter.Null);
+        await using var runtime = NewRuntime(out var paths);
+        await runtime.InitializeAsync();
+        await runtime.PairAsync(Path.Combine(folder, "pairing-package.json"));
+        await using var obs = await ConnectObsAsync(runtime);
+
+        var starting = runtime.StartStreamTestAsync();
+        var prepare = await ReadRequestAsync(obs);
+        await ObsBridgePipe.WriteAsync(obs, new { type = "stream_test_service_state", request_id = prepare.GetProperty("request_id").GetString(), state = "saved", service = new { service = "Twitch", key = "live_1" } }, default);
+        var start = await ReadRequestAsync(obs);
+        var session = start.GetProperty("payload").GetProperty("session_id").GetString();
+        await ObsBridgePipe.WriteAsync(obs, new { type = "stream_test_service_state", request_id = start.GetProperty("request_id").GetString(), state = "running", session_id = session }, default);
+        await starting;
+        await WaitForAsync(runtime, state => state.StreamTestRunning);
+
+        var stopping = runtime.StopStreamTestAsync("requested");
+        Assert.Equal("{\"service\":\"Twitch\",\"key\":\"live_1\"}", await RestoreAsObsAsync(obs));
+        await stopping;
+        Assert.Equal((false, null, false), (runtime.State.StreamTestRunning, runtime.State.StreamTestSessionId, File.Exists(Path.Combine(paths.Root, "stream-test-restore.json"))));
+        Assert.Contains($"(requested)", await new HttpClient().GetStringAsync(runtime.State.Host + "/stream-testing"));
+    }
+
+    [Fact]
+    public async Task StreamTest_ALeftRestoreRecordIsRepaired()
+    {
+        await using var runtime = NewRuntime(out var paths);
+        var record = Path.Combine(paths.Root, "stream-test-restore.json");
+        await File.WriteAllTextAsync(record, "{\"SessionId\":\"s1\",\"ObsProcessId\":41,\"Service\":{\"service\":\"YouTube\"}}");
+        await runtime.InitializeAsync();
+        Assert.True(runtime.State.StreamTestRecoveryRequired);
+        await using var obs = await ConnectObsAsync(runtime, processId: 42);
+
+        var repairing = runtime.RepairStreamTestRecoveryAsync();
+        Assert.Equal("{\"service\":\"YouTube\"}", await RestoreAsObsAsync(obs));
+        await repairing;
+        // Another OBS process than the one that ran the test applies the restored service after a restart.
+        Assert.Equal((false, true, false), (runtime.State.StreamTestRecoveryRequired, runtime.State.StreamTestObsRestartRequired, File.Exists(record)));
     }
 
     [Fact]
