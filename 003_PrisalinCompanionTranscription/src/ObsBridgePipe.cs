@@ -248,8 +248,9 @@ public sealed class ObsBridgePipe : IAsyncDisposable
             {
                 await _loop;
             }
-            catch (OperationCanceledException)
+            catch (Exception exception) when (exception is OperationCanceledException or IOException)
             {
+                // A client that closes while the listener stops ends the read with an IOException.
             }
         }
         _writeLock.Dispose();

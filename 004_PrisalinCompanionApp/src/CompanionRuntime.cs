@@ -181,6 +181,7 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             await SendObsStateAsync();
             Log("connected", $"Connected to Prisalin at {credential.Host}, session {socket.SessionId}.");
             UpdateState(state => state with { Connected = true, LastConnectedAt = DateTimeOffset.Now, Detail = $"Connected to Prisalin at {credential.Host}." });
+            _ = CheckForUpdatesAsync().ContinueWith(check => Log("update_check_failed", check.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
         finally
         {
@@ -224,8 +225,6 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             if (!simulated) await _bridge.SendAsync(new { type = "caption", text });
         }
     }
-    public Task CheckForUpdatesAsync() => throw new NotImplementedException();
-    public Task ApplyUpdateAsync() => throw new NotImplementedException();
 
     /// <summary>
     /// Sanitizes the message before it reaches the log file or the window, so credentials never
@@ -312,13 +311,6 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
         _lifetime.Cancel();
         _reconnect?.Cancel();
         await DisconnectAsync();
-        try
-        {
-            await _bridge.DisposeAsync();
-        }
-        catch (IOException)
-        {
-            // OBS closing its end while the pipe shuts down is no failure of the shutdown.
-        }
+        await _bridge.DisposeAsync();
     }
 }

@@ -34,6 +34,8 @@ public static class PrisalinServer
         app.MapPost("/plugins/prisalin_transcription/stream-test/start", state.StartStreamTest);
         app.MapPost("/plugins/prisalin_transcription/stream-test/end", state.EndStreamTestAsync);
         app.MapPost("/ingest/{key}", state.IngestAsync);
+        app.MapPost("/plugins/prisalin_transcription/companion/update", state.UpdateCheckAsync);
+        app.MapGet("/releases/{version}/{file}", state.Release);
         app.MapGet("/stream-testing", state.StreamTestingPage);
         app.MapPost("/plugins/{pluginId}/{**path}", state.PluginPostAsync);
         app.MapGet("/plugins/{pluginId}/{**path}", state.PluginSocketAsync);
@@ -190,6 +192,42 @@ internal sealed class ServerState(string folder, TextWriter console)
         var buffer = new byte[65536];
         for (int read; (read = await request.Body.ReadAsync(buffer)) > 0;) Interlocked.Add(ref test.Bytes, read);
         return Results.Ok();
+    }
+
+    private string Releases => Path.Combine(folder, "releases");
+
+    /// <summary>
+    /// Offers the newest version in the releases folder (releases/&lt;version&gt;/&lt;installer&gt;, with
+    /// an optional notes.txt) when it is newer than the companion's.
+    /// </summary>
+    public async Task<IResult> UpdateCheckAsync(HttpRequest request)
+    {
+        if (Authorize(request) is null) return Results.Unauthorized();
+        using var body = await JsonDocument.ParseAsync(request.Body);
+        var current = Version.Parse(body.RootElement.GetProperty("current_version").GetString()!);
+        var newest = (Directory.Exists(Releases) ? Directory.GetDirectories(Releases) : [])
+            .Select(path => Version.TryParse(Path.GetFileName(path), out var version) ? version : null)
+            .OfType<Version>().DefaultIfEmpty(current).Max()!;
+        var installer = newest > current ? Directory.GetFiles(Path.Combine(Releases, newest.ToString())).FirstOrDefault(path => Path.GetFileName(path) != "notes.txt") : null;
+        if (installer is null) return Results.Json(new { ok = true, version = current.ToString(), update_available = false, signed = false, release_notes = "" });
+        var bytes = await File.ReadAllBytesAsync(installer);
+        var notes = Path.Combine(Releases, newest.ToString(), "notes.txt");
+        console.WriteLine($"Offering update {newest} to a companion on {current}");
+        return Results.Json(new
+        {
+            ok = true,
+            version = newest.ToString(),
+            update_available = true,
+            artifact = new { url = $"{Host}/releases/{newest}/{Path.GetFileName(installer)}", size = bytes.Length, sha256 = Convert.ToHexString(SHA256.HashData(bytes)) },
+            signed = false,
+            release_notes = File.Exists(notes) ? File.ReadAllText(notes) : $"Prisalin Companion {newest}.",
+        });
+    }
+
+    public IResult Release(string version, string file)
+    {
+        var path = Path.Combine(Releases, Path.GetFileName(version), Path.GetFileName(file));
+        return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
     }
 
     public IResult StreamTestingPage()

@@ -82,10 +82,11 @@ public sealed class RuntimeTests
 
     private static async Task<JsonElement> ReadRequestAsync(Stream obs)
     {
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var length = new byte[4];
-        await obs.ReadExactlyAsync(length);
+        await obs.ReadExactlyAsync(length, limit.Token);
         var request = new byte[BinaryPrimitives.ReadUInt32LittleEndian(length)];
-        await obs.ReadExactlyAsync(request);
+        await obs.ReadExactlyAsync(request, limit.Token);
         return JsonDocument.Parse(request).RootElement;
     }
 
@@ -149,6 +150,31 @@ public sealed class RuntimeTests
         await repairing;
         // Another OBS process than the one that ran the test applies the restored service after a restart.
         Assert.Equal((false, true, false), (runtime.State.StreamTestRecoveryRequired, runtime.State.StreamTestObsRestartRequired, File.Exists(record)));
+    }
+
+    [Fact]
+    public async Task Update_OfferedOnlyWhenNewerAndDiscardedWhenItsChecksumFails()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        await using var server = await PrisalinServer.Start(["--urls", "http://127.0.0.1:0", "--PRISALIN_STANDIN_DIR", folder], TextWriter.Null);
+        await using var runtime = NewRuntime(out var paths);
+        await runtime.InitializeAsync();
+        await runtime.PairAsync(Path.Combine(folder, "pairing-package.json"));
+        Directory.CreateDirectory(Path.Combine(folder, "releases", CompanionRuntime.CompanionVersion));
+        await File.WriteAllTextAsync(Path.Combine(folder, "releases", CompanionRuntime.CompanionVersion, "setup.sh"), "same version");
+        await runtime.CheckForUpdatesAsync();
+        Assert.False(runtime.State.UpdateAvailable);
+
+        var installer = Path.Combine(folder, "releases", "99.0.0", "setup.sh");
+        Directory.CreateDirectory(Path.GetDirectoryName(installer)!);
+        await File.WriteAllTextAsync(installer, "#!/bin/sh\n");
+        await runtime.CheckForUpdatesAsync();
+        Assert.Equal((true, "99.0.0"), (runtime.State.UpdateAvailable, runtime.State.AvailableVersion));
+        await File.WriteAllTextAsync(installer, "#!/bin/sh\nchanged\n");
+        var restarted = false;
+        runtime.UpdateRestartRequested += () => restarted = true;
+        await Assert.ThrowsAsync<InvalidDataException>(runtime.ApplyUpdateAsync);
+        Assert.Equal((false, 0), (restarted, Directory.GetFiles(paths.UpdatesDirectory).Length));
     }
 
     [Fact]
