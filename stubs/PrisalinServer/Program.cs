@@ -220,7 +220,7 @@ internal sealed class ServerState(string folder, TextWriter console)
             update_available = true,
             artifact = new { url = $"{Host}/releases/{newest}/{Path.GetFileName(installer)}", size = bytes.Length, sha256 = Convert.ToHexString(SHA256.HashData(bytes)) },
             signed = false,
-            release_notes = File.Exists(notes) ? File.ReadAllText(notes) : $"Prisalin Companion {newest}.",
+            release_notes = File.Exists(notes) ? File.ReadAllText(notes).Trim() : $"Prisalin Companion {newest}.",
         });
     }
 
