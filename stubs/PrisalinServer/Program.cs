@@ -37,6 +37,12 @@ public static class PrisalinServer
         app.MapPost("/plugins/prisalin_transcription/companion/update", state.UpdateCheckAsync);
         app.MapGet("/releases/{version}/{file}", state.Release);
         app.MapGet("/stream-testing", state.StreamTestingPage);
+        app.MapPost("/plugins/now_playing/events", state.NowPlayingAsync);
+        app.MapGet("/now-playing", state.NowPlayingPage);
+        app.MapGet("/spotify/authorize", state.SpotifyAuthorize);
+        app.MapPost("/spotify/api/token", state.SpotifyTokenAsync);
+        app.MapGet("/spotify/v1/search", state.SpotifySearch);
+        app.MapGet("/spotify/images/{file}", (string file) => Results.File(Path.Combine(AppContext.BaseDirectory, "catalog", Path.GetFileName(file)), "image/png"));
         app.MapPost("/plugins/{pluginId}/{**path}", state.PluginPostAsync);
         app.MapGet("/plugins/{pluginId}/{**path}", state.PluginSocketAsync);
         await app.StartAsync();
@@ -192,6 +198,77 @@ internal sealed class ServerState(string folder, TextWriter console)
         var buffer = new byte[65536];
         for (int read; (read = await request.Body.ReadAsync(buffer)) > 0;) Interlocked.Add(ref test.Bytes, read);
         return Results.Ok();
+    }
+
+    private readonly ConcurrentDictionary<string, (string ClientId, string Redirect, string Challenge)> _spotifyCodes = new();
+    private readonly ConcurrentDictionary<string, string> _spotifyTokens = new();
+    private JsonElement? _nowPlaying;
+
+    public async Task<IResult> NowPlayingAsync(HttpRequest request)
+    {
+        if (Authorize(request) is null) return Results.Unauthorized();
+        using var body = await JsonDocument.ParseAsync(request.Body);
+        _nowPlaying = body.RootElement.Clone();
+        var track = _nowPlaying.Value.TryGetProperty("track", out var value) ? $"{value.GetProperty("artist")} - {value.GetProperty("title")}" : "nothing";
+        console.WriteLine($"now_playing #{_nowPlaying.Value.GetProperty("sequence")} {_nowPlaying.Value.GetProperty("event")}: {track}");
+        return Results.Json(new { accepted = true });
+    }
+
+    /// <summary>The latest now-playing event, with its cover, as an overlay would show it.</summary>
+    public IResult NowPlayingPage()
+    {
+        var html = new StringBuilder("<!doctype html><title>Now playing (stand-in)</title><h1>Now playing</h1>");
+        if (_nowPlaying is { } latest)
+        {
+            var playback = latest.GetProperty("playback");
+            html.Append($"<p>#{latest.GetProperty("sequence")} {latest.GetProperty("event")} · {playback.GetProperty("status")} at {playback.GetProperty("position_ms")} of {playback.GetProperty("duration_ms")} ms</p>");
+            if (latest.TryGetProperty("track", out var track))
+            {
+                string Text(string name) => System.Net.WebUtility.HtmlEncode(track.TryGetProperty(name, out var value) ? value.ToString() : "");
+                if (track.TryGetProperty("cover", out var cover)) html.Append($"<img width=160 src=\"data:{cover.GetProperty("mime_type")};base64,{cover.GetProperty("data_base64")}\" style=\"border:8px solid {cover.GetProperty("vibrant_color")}\">");
+                html.Append($"<h2>{Text("title")}</h2><p>{Text("artist")} · {Text("album")} · {Text("release_year")}</p><p><a href=\"{Text("link")}\">{Text("link")}</a></p>");
+            }
+        }
+        return Results.Content(html.ToString(), "text/html");
+    }
+
+    /// <summary>Stands in for the sign-in page: it grants the code at once and redirects back.</summary>
+    public IResult SpotifyAuthorize(string client_id, string redirect_uri, string code_challenge, string state)
+    {
+        var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        _spotifyCodes[code] = (client_id, redirect_uri, code_challenge);
+        return Results.Redirect($"{redirect_uri}?code={code}&state={Uri.EscapeDataString(state)}");
+    }
+
+    public async Task<IResult> SpotifyTokenAsync(HttpRequest request)
+    {
+        var form = await request.ReadFormAsync();
+        string? refresh = form["refresh_token"];
+        if (form["grant_type"] == "authorization_code")
+        {
+            var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            if (!_spotifyCodes.TryRemove(form["code"].ToString(), out var grant) || grant.Challenge != challenge || grant.ClientId != form["client_id"] || grant.Redirect != form["redirect_uri"]) return Results.BadRequest(new { error = "invalid_grant" });
+            refresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            _spotifyTokens[refresh] = grant.ClientId;
+        }
+        else if (refresh is null || !_spotifyTokens.ContainsKey(refresh)) return Results.BadRequest(new { error = "invalid_grant" });
+        var access = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        _spotifyTokens["access:" + access] = refresh!;
+        return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 3600, refresh_token = refresh });
+    }
+
+    /// <summary>Finds "track:&lt;title&gt; artist:&lt;artist&gt;" in the catalog file the stand-in ships.</summary>
+    public IResult SpotifySearch(HttpRequest request, string q)
+    {
+        if (!_spotifyTokens.ContainsKey("access:" + request.Headers.Authorization.ToString().Replace("Bearer ", ""))) return Results.Unauthorized();
+        var title = q.Split("artist:")[0].Replace("track:", "").Trim();
+        var artist = q.Contains("artist:") ? q.Split("artist:")[1].Trim() : "";
+        using var catalog = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalog", "spotify-catalog.json")));
+        var items = catalog.RootElement.EnumerateArray()
+            .Where(entry => entry.GetProperty("title").GetString()!.Equals(title, StringComparison.OrdinalIgnoreCase) && entry.GetProperty("artist").GetString()!.Equals(artist, StringComparison.OrdinalIgnoreCase))
+            .Select(entry => new { external_urls = new { spotify = entry.GetProperty("link").GetString() }, album = new { release_date = entry.GetProperty("release_date").GetString(), images = new[] { new { url = $"{Host}/spotify/images/{entry.GetProperty("image").GetString()}" } } } })
+            .ToList();
+        return Results.Json(new { tracks = new { items } });
     }
 
     private string Releases => Path.Combine(folder, "releases");

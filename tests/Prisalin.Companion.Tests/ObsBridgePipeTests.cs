@@ -27,6 +27,8 @@ public sealed class ObsBridgePipeTests : IAsyncLifetime
 
     private async Task<NamedPipeClientStream> ConnectAsync()
     {
+        // The listener opens its next single instance only after the previous connection closed.
+        await Task.Delay(200);
         var client = new NamedPipeClientStream(".", "Prisalin.Companion.ObsBridge.v1." + _hash, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await client.ConnectAsync(5_000);
         Assert.True(await _connected.WaitAsync(5_000));

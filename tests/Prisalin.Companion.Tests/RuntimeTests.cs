@@ -36,9 +36,9 @@ public sealed class RuntimeTests
         await runtime.PairAsync(Path.Combine(folder, "pairing-package.json"));
         await WaitForAsync(runtime, state => state.Connected);
         Assert.Equal("OBS setup required", runtime.State.Summary);
-        var transport = runtime.CreatePluginTransport("now_playing");
+        var transport = runtime.CreatePluginTransport("prisalin_overlay");
         Assert.Contains("\"count\":1", (await transport.PostJsonAsync("events", new { sequence = 1 })).Body);
-        await Assert.ThrowsAsync<ArgumentException>(() => transport.PostJsonAsync("../prisalin_overlay/events", new { }));
+        await Assert.ThrowsAsync<ArgumentException>(() => transport.PostJsonAsync("../now_playing/events", new { }));
         Assert.Contains("already used", (await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.PairAsync(Path.Combine(folder, "pairing-package.json")))).Message);
 
         var sources = new TaskCompletionSource<IReadOnlyList<ObsSource>>();

@@ -127,10 +127,10 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
         try { var enriched = await _enrich(track, CancellationToken.None).ConfigureAwait(false); if (enriched == track) return; await _refreshLock.WaitAsync().ConfigureAwait(false); try { if (_trackCache?.Key != track.Key) return; _trackCache = enriched; } finally { _refreshLock.Release(); } await RefreshAndPublishAsync("metadata", false, CancellationToken.None).ConfigureAwait(false); } catch (Exception exception) { _log("spotify_metadata_update_failed", "Spotify metadata enrichment update failed", exception); }
     }
     /// <summary>
-    /// Sessions are matched by a case-insensitive substring of the app model ID; the first match
-    /// among the current sessions wins.
+    /// A session counts when the source detected from its app model ID is one of the enabled
+    /// sources; the first match among the current sessions wins.
     /// </summary>
-    private static bool IsSpotifySession(GlobalSystemMediaTransportControlsSession session) => (session.SourceAppUserModelId ?? "").Contains("spotify", StringComparison.OrdinalIgnoreCase);
+    private bool IsSpotifySession(GlobalSystemMediaTransportControlsSession session) => MediaSourceCatalog.DetectEnabled(session.SourceAppUserModelId, null, null, null, _settings().EnabledSources) is { } source && _settings().EnabledSources.Contains(source);
     private static async Task<CoverPayload?> ReadCoverAsync(IRandomAccessStreamReference? reference, CancellationToken cancellationToken)
     {
         if (reference is null) return null;
