@@ -48,12 +48,12 @@ public partial class MainWindow : Window
     {
         var showRatio = layout is OverlayLayoutMode.UnifiedHorizontal or OverlayLayoutMode.UnifiedVertical;
         PrisalinOverlayChatShareLabel.IsVisible = PrisalinOverlayChatShareEditor.IsVisible = showRatio;
-        var unified = layout == OverlayLayoutMode.SeparateEvents;
+        var unified = layout != OverlayLayoutMode.SeparateEvents;
         PrisalinOverlayUnifiedContainerOption.IsVisible = unified;
         PrisalinOverlayChatContainerOption.IsVisible = !unified;
         PrisalinOverlayEventContainerOption.IsVisible = !unified;
-        // With the SeparateEvents layout the picker is forced to "unified"; with any other layout
-        // "unified" becomes "chat" and a chat or event choice is kept.
+        // With a unified layout the picker is forced to "unified"; with SeparateEvents "unified"
+        // becomes "chat" and a chat or event choice is kept.
         var wanted = unified ? "unified" : _editingOverlayContainer == "unified" ? "chat" : _editingOverlayContainer;
         // First throws unless the picker holds an item tagged with the wanted container, so
         // "unified", "chat" and every value _editingOverlayContainer can hold need a tagged item.

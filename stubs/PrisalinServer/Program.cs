@@ -1,7 +1,9 @@
 // Stand-in for the Prisalin server, for trying and testing the companion on one machine. It writes
 // a pairing package, answers the pairing exchange, the companion's live socket and the plugin
 // routes under /plugins/<plugin id>/, and shows what it knows on its root page. Paired devices are
-// kept in its folder (PRISALIN_STANDIN_DIR, else a temp folder) so a restart keeps them.
+// kept in its folder (PRISALIN_STANDIN_DIR, else a temp folder) so a restart keeps them. Chat and
+// events for the Prisalin Overlay are typed on its console or appended to overlay-feed.txt in that
+// folder, one per line: "chat <platform> <user> <text>" or "event <platform> <type> <user> <text>".
 // Start: dotnet run --project stubs/PrisalinServer -- --urls http://127.0.0.1:5080
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -31,6 +33,7 @@ public static class PrisalinServer
         app.MapGet("/", state.RootPage);
         app.MapPost("/pair", state.ExchangeAsync);
         app.MapGet("/plugins/prisalin_transcription/live", state.CompanionSocketAsync);
+        app.MapGet("/plugins/prisalin_overlay/live", state.OverlaySocketAsync);
         app.MapPost("/plugins/prisalin_transcription/stream-test/start", state.StartStreamTest);
         app.MapPost("/plugins/prisalin_transcription/stream-test/end", state.EndStreamTestAsync);
         app.MapPost("/ingest/{key}", state.IngestAsync);
@@ -48,6 +51,7 @@ public static class PrisalinServer
         await app.StartAsync();
         state.Host = app.Urls.First();
         state.WritePackage();
+        _ = Task.Run(state.ReadFeedInputAsync);
         return app;
     }
 }
@@ -269,6 +273,81 @@ internal sealed class ServerState(string folder, TextWriter console)
             .Select(entry => new { external_urls = new { spotify = entry.GetProperty("link").GetString() }, album = new { release_date = entry.GetProperty("release_date").GetString(), images = new[] { new { url = $"{Host}/spotify/images/{entry.GetProperty("image").GetString()}" } } } })
             .ToList();
         return Results.Json(new { tracks = new { items } });
+    }
+
+    private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _overlaySockets = new();
+
+    /// <summary>The overlay's live feed: what Prisalin offers first, then the chat and events as they come.</summary>
+    public async Task OverlaySocketAsync(HttpContext context)
+    {
+        if (Authorize(context.Request) is null || !context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        await Frames.SendJsonAsync(socket, new { type = "sources", sources = new object[] { new { id = "twitch:standin", platform = "twitch", label = "Twitch · standin", status = "live", supported = true }, new { id = "youtube:standin", platform = "youtube", label = "YouTube · standin", status = "offline", supported = true }, new { id = "now_playing", platform = "prisalin", label = "Now playing", status = "live", supported = true } } }, context.RequestAborted);
+        await Frames.SendJsonAsync(socket, new { type = "event_types", event_types = new[] { new { id = "follow", label = "Follow", platform = "twitch" }, new { id = "subscription", label = "Subscription", platform = "twitch" }, new { id = "raid", label = "Raid", platform = "twitch" }, new { id = "superchat", label = "Super Chat", platform = "youtube" } } }, context.RequestAborted);
+        await Frames.SendJsonAsync(socket, new { type = "status", statuses = new[] { new { platform = "twitch", detail = "connected" }, new { platform = "youtube", detail = "waiting for a live stream" } } }, context.RequestAborted);
+        _overlaySockets[socket] = new SemaphoreSlim(1, 1);
+        try
+        {
+            while (await Frames.ReceiveAsync(socket, context.RequestAborted) is not null)
+            {
+            }
+        }
+        catch (Exception exception) when (exception is WebSocketException or OperationCanceledException or InvalidDataException)
+        {
+        }
+        _overlaySockets.TryRemove(socket, out _);
+    }
+
+    /// <summary>Feed lines from the console and from overlay-feed.txt, as they are typed or appended.</summary>
+    public async Task ReadFeedInputAsync()
+    {
+        _ = Task.Run(async () =>
+        {
+            while (await Console.In.ReadLineAsync() is { } line) await BroadcastAsync(line);
+        });
+        var file = Path.Combine(folder, "overlay-feed.txt");
+        long offset = File.Exists(file) ? new FileInfo(file).Length : 0;
+        while (true)
+        {
+            await Task.Delay(500);
+            if (!File.Exists(file) || new FileInfo(file).Length <= offset) continue;
+            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = offset };
+            using var reader = new StreamReader(stream);
+            while (await reader.ReadLineAsync() is { } line) await BroadcastAsync(line);
+            offset = stream.Length;
+        }
+    }
+
+    private async Task BroadcastAsync(string line)
+    {
+        var parts = line.Trim().Split(' ', 5, StringSplitOptions.RemoveEmptyEntries);
+        object? message = parts switch
+        {
+            ["chat", var platform, var user, ..] => new { type = "chat", source_id = $"{platform}:standin", platform, username = user, text = string.Join(' ', parts[3..]) },
+            ["event", var platform, var kind, var user, ..] => new { type = "event", source_id = $"{platform}:standin", platform, event_type = kind, username = user, text = string.Join(' ', parts[4..]) },
+            _ => null,
+        };
+        if (message is null) return;
+        foreach (var (socket, gate) in _overlaySockets)
+        {
+            await gate.WaitAsync();
+            try
+            {
+                await Frames.SendJsonAsync(socket, message, CancellationToken.None);
+            }
+            catch (WebSocketException)
+            {
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+        console.WriteLine($"Overlay feed: {line}");
     }
 
     private string Releases => Path.Combine(folder, "releases");
