@@ -36,7 +36,11 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
         _bridge = new ObsBridgePipe(ObsBridgeIdentity.CurrentUserHash(), OnBridgeMessageAsync, OnBridgeAudioAsync);
         _bridge.ConnectionChanged += OnBridgeConnectionChanged;
         // The source, the transcription switch and a saved pass all feed Health and PathTestValid.
-        settings.Changed += _ => UpdateState(state => state);
+        settings.Changed += value =>
+        {
+            ApplyAutoStart(value.AutoStartWithWindows);
+            UpdateState(state => state);
+        };
     }
 
     internal static HttpClient Http { get; } = new();
@@ -277,6 +281,37 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             };
         }
         StateChanged?.Invoke(state);
+    }
+
+    /// <summary>
+    /// Keeps the start-at-sign-in entry in line with AutoStartWithWindows: the Run key on Windows,
+    /// an XDG autostart entry elsewhere; both start the companion hidden in the tray.
+    /// </summary>
+    private void ApplyAutoStart(bool enabled)
+    {
+        var command = $"\"{Environment.ProcessPath}\" --background";
+        try
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                using var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+                if (enabled) run.SetValue("Prisalin Companion", command);
+                else run.DeleteValue("Prisalin Companion", throwOnMissingValue: false);
+                return;
+            }
+            var entry = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } config ? config : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"), "autostart", "prisalin-companion.desktop");
+            if (!enabled)
+            {
+                File.Delete(entry);
+                return;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(entry)!);
+            File.WriteAllText(entry, $"[Desktop Entry]\nType=Application\nName=Prisalin Companion\nExec={command}\n");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            Log("autostart_failed", $"Could not change the start at sign-in: {exception.Message}");
+        }
     }
 
     private void OpenWithShell(string target)

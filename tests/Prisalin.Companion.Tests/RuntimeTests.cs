@@ -178,6 +178,21 @@ public sealed class RuntimeTests
     }
 
     [Fact]
+    public async Task AutoStart_FollowsTheSetting()
+    {
+        var config = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        NewRuntime(out var paths);
+        var settings = new CompanionSettingsStore(paths.SettingsPath);
+        await using var runtime = new CompanionRuntime(paths, settings);
+        await settings.SaveAsync(new CompanionSettings(AutoStartWithWindows: true));
+        var entry = Path.Combine(config, "autostart", "prisalin-companion.desktop");
+        Assert.EndsWith("--background", File.ReadAllLines(entry).Single(line => line.StartsWith("Exec=")));
+        await settings.SaveAsync(new CompanionSettings());
+        Assert.False(File.Exists(entry));
+    }
+
+    [Fact]
     public async Task LiveChannel_WaitsForPairingUntilStopped()
     {
         await using var runtime = NewRuntime(out _);
