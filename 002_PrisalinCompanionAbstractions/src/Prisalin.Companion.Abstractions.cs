@@ -48,6 +48,13 @@ public static partial class CompanionLogSanitizer
         return normalized == "disconnected" || normalized == "audio_dropped" ? "warn" : "info";
     }
 
+    /// <summary>One log line: local time, level, normalized event and the sanitized message.</summary>
+    public static string FormatLine(string? eventId, string? message)
+    {
+        var name = NormalizeEvent(eventId);
+        return $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} [{LevelForEvent(name)}] {name}: {Sanitize(message)}";
+    }
+
     [GeneratedRegex(@"\b(Bearer|Basic|PrisalinDevice)\s+[A-Za-z0-9._~+/=-]+", RegexOptions.IgnoreCase)]
     private static partial Regex AuthorizationPattern();
 

@@ -236,8 +236,7 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
     /// </summary>
     public void Log(string eventId, string message)
     {
-        var name = CompanionLogSanitizer.NormalizeEvent(eventId);
-        var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} [{CompanionLogSanitizer.LevelForEvent(name)}] {name}: {CompanionLogSanitizer.Sanitize(message)}";
+        var line = CompanionLogSanitizer.FormatLine(eventId, message);
         try
         {
             lock (_logGate)

@@ -155,8 +155,7 @@ public sealed class SongOverlayRuntime : ICompanionPluginContribution, IAsyncDis
 
     private void Log(string eventId, string message, Exception? exception)
     {
-        var name = CompanionLogSanitizer.NormalizeEvent(eventId);
-        var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} [{CompanionLogSanitizer.LevelForEvent(name)}] {name}: {CompanionLogSanitizer.Sanitize(exception is null ? message : $"{message}: {exception.Message}")}";
+        var line = CompanionLogSanitizer.FormatLine(eventId, exception is null ? message : $"{message}: {exception.Message}");
         try
         {
             Directory.CreateDirectory(_logsDirectory);
