@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
+using Prisalin.Companion.Protocol;
 using Prisalin.Companion.Transcription;
 
 namespace Prisalin.Companion.App;
@@ -147,12 +148,10 @@ public sealed partial class CompanionRuntime
     {
         var source = new Guid(frame.Span.Slice(36, 16), bigEndian: true);
         if (!Guid.TryParse(_settings.Current.PrimarySourceUuid, out var primary) || source != primary) return Task.CompletedTask;
-        VoiceLevelChanged?.Invoke(LevelDbfs(frame.Span[ProtocolHeaderBytes..]));
+        VoiceLevelChanged?.Invoke(LevelDbfs(frame.Span[ProtocolV1.AudioHeaderBytes..]));
         if (_settings.Current.TranscriptionEnabled && _socket?.QueueBridgeAudio(frame) == true) Interlocked.Increment(ref _framesSent);
         return Task.CompletedTask;
     }
-
-    private const int ProtocolHeaderBytes = Prisalin.Companion.Protocol.ProtocolV1.AudioHeaderBytes;
 
     /// <summary>The RMS level of 16-bit PCM in dBFS, floored at -60 for silence.</summary>
     internal static double LevelDbfs(ReadOnlySpan<byte> pcm)
