@@ -301,7 +301,7 @@ public sealed partial class CompanionRuntime : IAsyncDisposable
             var entry = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } config ? config : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"), "autostart", "prisalin-companion.desktop");
             if (!enabled)
             {
-                File.Delete(entry);
+                if (File.Exists(entry)) File.Delete(entry);
                 return;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(entry)!);

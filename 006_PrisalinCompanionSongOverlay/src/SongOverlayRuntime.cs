@@ -63,6 +63,8 @@ public sealed class SongOverlayRuntime : ICompanionPluginContribution, IAsyncDis
         settings.Normalize();
         await _store.SaveAsync(settings, cancellationToken);
         Log("song_overlay_settings_saved", "Song Overlay settings saved.", null);
+        // Changed sources apply at once: a source no longer enabled stops, a newly enabled one is picked up.
+        if (_provider is not null) await _provider.SelectSessionAsync(cancellationToken);
         Changed?.Invoke();
     }
 
@@ -95,8 +97,13 @@ public sealed class SongOverlayRuntime : ICompanionPluginContribution, IAsyncDis
     /// </summary>
     private async Task PublishAsync(string reason, MediaSnapshot? snapshot)
     {
-        CurrentTrack = snapshot?.Track is { } track ? $"{track.Artist} – {track.Title}" : "";
-        Changed?.Invoke();
+        // Changed rerenders the page from the saved settings, so it is raised only when the track text changes.
+        var current = snapshot?.Track is { } track ? $"{track.Artist} – {track.Title}" : "";
+        if (current != CurrentTrack)
+        {
+            CurrentTrack = current;
+            Changed?.Invoke();
+        }
         if (reason == "timeline" && snapshot is not null && _lastSent is { } last)
         {
             var expected = last.PositionMilliseconds + (last.Status == "playing" ? (snapshot.ObservedAt - last.ObservedAt).TotalMilliseconds * last.Rate : 0);
@@ -149,7 +156,9 @@ public sealed class SongOverlayRuntime : ICompanionPluginContribution, IAsyncDis
 
     private void SetStatus(CompanionPluginHealth health, string summary, string? detail = null)
     {
-        Status = new CompanionPluginStatus(health, summary, detail);
+        var status = new CompanionPluginStatus(health, summary, detail);
+        if (status == Status) return;
+        Status = status;
         Changed?.Invoke();
     }
 

@@ -33,7 +33,7 @@ internal sealed class ObsStandIn(string pluginFolder, string? wavPath)
         ("a1c94e3b-2f7d-4d85-b6e0-3c9f8a1d5e03", "Music Player", false, false),
         ("e7f21b6c-8a34-4c9d-a1b5-6d2e9f0c4a04", "Old Headset", false, true),
     ];
-    private static readonly string ServicePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio-standin", "service.json");
+    private static readonly string ServicePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "obs-studio-standin", "service.json");
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private JsonNode _service = File.Exists(ServicePath) ? JsonNode.Parse(File.ReadAllText(ServicePath))! : new JsonObject { ["service"] = "Twitch", ["server"] = "rtmp://live.twitch.tv/app", ["key"] = "live_standin_key" };
     private CancellationTokenSource? _testStream;

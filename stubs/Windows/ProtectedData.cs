@@ -42,7 +42,7 @@ internal static class ProtectedData
 
     private static byte[] UserKey()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DataProtectionStandIn");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DataProtectionStandIn");
         var path = Path.Combine(folder, "user.key");
         lock (KeyGate)
         {

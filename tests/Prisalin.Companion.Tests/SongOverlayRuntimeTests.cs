@@ -90,6 +90,18 @@ public sealed class SongOverlayRuntimeTests
     }
 
     [Fact]
+    public async Task SavingWithoutThePlayingSource_SendsAStop()
+    {
+        Play("Spotify.exe", "Song");
+        var transport = new Transport();
+        await using var runtime = await StartAsync(transport);
+        await transport.WaitForAsync(sent => sent.Track?.Title == "Song");
+        await runtime.SaveSettingsAsync(new SongOverlaySettings { EnabledSources = ["vlc"] });
+        await transport.WaitForAsync(sent => sent.Event == "stop");
+        Assert.Equal("", runtime.CurrentTrack);
+    }
+
+    [Fact]
     public async Task Settings_AreSavedAndLoadedBackNormalized()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;

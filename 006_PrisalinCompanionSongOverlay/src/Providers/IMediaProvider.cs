@@ -14,6 +14,7 @@ internal interface IMediaProvider : IAsyncDisposable
     event EventHandler<string>? AvailabilityChanged;
     Task StartAsync(CancellationToken cancellationToken);
     Task StopAsync(CancellationToken cancellationToken);
+    Task SelectSessionAsync(CancellationToken cancellationToken);
     Task<MediaSnapshot?> GetSnapshotAsync(CancellationToken cancellationToken);
 }
 

@@ -45,7 +45,7 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
     /// observed by any caller.
     /// </summary>
     private async void OnSessionCollectionChanged(GlobalSystemMediaTransportControlsSessionManager sender, object args) { try { await SelectSessionAsync(CancellationToken.None).ConfigureAwait(false); } catch (Exception exception) { _log("spotify_session_refresh_failed", "Could not refresh Spotify media sessions", exception); } }
-    private async Task SelectSessionAsync(CancellationToken cancellationToken)
+    public async Task SelectSessionAsync(CancellationToken cancellationToken)
     {
         var session = _manager?.GetSessions().FirstOrDefault(IsSpotifySession);
         // When the same session is still selected, only a refresh without enrichment is published,
