@@ -83,8 +83,8 @@ public partial class App : Application
             }
 
             // Runs in the background so the window and tray appear at once. The overlays start
-            // only after runtime initialization completes. An overlay that throws does not stop
-            // the other one.
+            // only after runtime initialization ends, and start even when it failed. An overlay
+            // that throws does not stop the other one.
             _ = InitializeRuntimesAsync(runtime, _songOverlay, _prisalinOverlay);
         }
 
@@ -96,7 +96,7 @@ public partial class App : Application
         SongOverlayRuntime songOverlay,
         PrisalinOverlayRuntime prisalinOverlay)
     {
-        await runtime.InitializeAsync();
+        try { await runtime.InitializeAsync(); } catch (Exception exception) { runtime.Log("runtime_start_failed", $"Prisalin Companion could not finish starting. {exception.Message}"); }
         try { await songOverlay.InitializeAsync(); } catch { }
         try { await prisalinOverlay.InitializeAsync(); } catch { }
     }

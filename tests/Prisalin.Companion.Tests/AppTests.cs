@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Prisalin.Companion.Abstractions;
 using Prisalin.Companion.App;
 using Prisalin.Companion.Overlay;
@@ -21,8 +22,7 @@ public sealed class AppTests
         return new CompanionPaths(root, Path.Combine(root, "settings.json"), Path.Combine(root, "logs"), Path.Combine(root, "obs-bridge"), Path.Combine(root, "updates"));
     }
 
-    [AvaloniaFact]
-    public void MainWindow_ShowsEachPageAlone()
+    private static (MainWindow, PrisalinOverlayRuntime) OpenWindow()
     {
         var paths = TempPaths();
         var settings = new CompanionSettingsStore(paths.SettingsPath);
@@ -31,6 +31,13 @@ public sealed class AppTests
         var overlay = new PrisalinOverlayRuntime(Path.Combine(paths.Root, "overlay"), runtime.CreatePluginTransport("prisalin_overlay"));
         var window = new MainWindow(runtime, settings, songOverlay, overlay, new ICompanionPluginContribution[] { new TranscriptionPluginContribution(runtime), overlay, songOverlay });
         window.Show();
+        return (window, overlay);
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_ShowsEachPageAlone()
+    {
+        var (window, _) = OpenWindow();
 
         foreach (var page in Enum.GetValues<CompanionPage>())
         {
@@ -40,6 +47,21 @@ public sealed class AppTests
         }
         // The transcription plugin's two pages nest under one group; the one-page plugins get a button each.
         Assert.Equal(3, window.FindControl<StackPanel>("PluginNavigation")!.Children.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task OverlayLayout_OffersTheContainersItUses()
+    {
+        var (window, overlay) = OpenWindow();
+        await overlay.InitializeAsync();
+        Dispatcher.UIThread.RunJobs();
+        var layouts = window.FindControl<ComboBox>("PrisalinOverlayLayoutPicker")!;
+        (bool, bool, bool) Offered() => (window.FindControl<ComboBoxItem>("PrisalinOverlayUnifiedContainerOption")!.IsVisible, window.FindControl<ComboBoxItem>("PrisalinOverlayChatContainerOption")!.IsVisible, window.FindControl<ComboBoxItem>("PrisalinOverlayEventContainerOption")!.IsVisible);
+        layouts.SelectedItem = layouts.Items.OfType<OverlayChoice<OverlayLayoutMode>>().Single(choice => choice.Value == OverlayLayoutMode.SeparateEvents);
+        Assert.Equal((false, true, true), Offered());
+        layouts.SelectedItem = layouts.Items.OfType<OverlayChoice<OverlayLayoutMode>>().Single(choice => choice.Value == OverlayLayoutMode.UnifiedVertical);
+        Assert.Equal((true, false, false), Offered());
+        await overlay.DisposeAsync();
     }
 
     [Fact]
