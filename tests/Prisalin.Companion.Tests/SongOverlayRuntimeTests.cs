@@ -102,6 +102,22 @@ public sealed class SongOverlayRuntimeTests
     }
 
     [Fact]
+    public async Task AnotherSessionJoining_KeepsTheTrackEnriched()
+    {
+        Play("Spotify.exe", "Song");
+        await Task.Delay(300);
+        MediaSnapshot? last = null;
+        await using var provider = new SongOverlay.Providers.SpotifyWindowsMediaProvider(() => new SongOverlaySettings(), (track, _) => Task.FromResult(track with { ReleaseYear = "1999" }), (_, _, _) => { });
+        provider.StateChanged += (_, change) => last = change.Snapshot;
+        await provider.StartAsync(CancellationToken.None);
+        await Task.Delay(300);
+        Assert.Equal("1999", last?.Track?.ReleaseYear);
+        File.WriteAllText(Sessions, File.ReadAllText(Sessions).TrimEnd(']') + ",{\"app_id\":\"vlc.exe\",\"title\":\"Other\"}]");
+        await Task.Delay(700);
+        Assert.Equal(("Song", "1999"), (last?.Track?.Title, last?.Track?.ReleaseYear));
+    }
+
+    [Fact]
     public async Task Settings_AreSavedAndLoadedBackNormalized()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;

@@ -48,9 +48,9 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
     public async Task SelectSessionAsync(CancellationToken cancellationToken)
     {
         var session = _manager?.GetSessions().FirstOrDefault(IsSpotifySession);
-        // When the same session is still selected, only a refresh without enrichment is published,
-        // and session handlers are not subscribed twice.
-        if (ReferenceEquals(session, _session)) { if (_session is not null) await RefreshAndPublishAsync("snapshot", false, cancellationToken).ConfigureAwait(false); return; }
+        // When the same session is still selected, its track is read and enriched again, and
+        // session handlers are not subscribed twice.
+        if (ReferenceEquals(session, _session)) { if (_session is not null) await RefreshAndPublishAsync("snapshot", true, cancellationToken).ConfigureAwait(false); return; }
         DetachSession(); _session = session;
         // A stop event is raised only if a snapshot was published before, so repeated session
         // losses do not repeat it.
@@ -76,7 +76,9 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
         await _refreshLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var playback = _session.GetPlaybackInfo(); var timeline = _session.GetTimelineProperties();
+            // The session is taken once the lock is held, since a session switch may clear it meanwhile.
+            if (_session is not { } session) return null;
+            var playback = session.GetPlaybackInfo(); var timeline = session.GetTimelineProperties();
             // Negative times are clamped to zero; a duration of 0 means unknown and disables
             // clamping of the position.
             var duration = Math.Max(0, (long)timeline.EndTime.TotalMilliseconds);
@@ -95,7 +97,7 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
             // only its duration.
             if (_trackCache is null || reason is "media" or "snapshot")
             {
-                var properties = await _session.TryGetMediaPropertiesAsync();
+                var properties = await session.TryGetMediaPropertiesAsync();
                 var title = Clean(properties.Title); var artist = Clean(properties.Artist); var album = Clean(properties.AlbumTitle);
                 // A track is cached only when a title or an artist is present; otherwise the cache
                 // is cleared and the snapshot carries no track.
@@ -115,6 +117,8 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
                 else _trackCache = null;
             }
             else if (_trackCache.DurationMilliseconds != duration) _trackCache = _trackCache with { DurationMilliseconds = duration };
+            // A session switched away during the refresh leaves the cache cleared for the new one.
+            if (!ReferenceEquals(session, _session)) { _trackCache = null; return null; }
             var snapshot = new MediaSnapshot(Id, status, position, duration, rate, _trackCache, observed); _last = snapshot; return snapshot;
         }
         finally { _refreshLock.Release(); }
