@@ -12,9 +12,9 @@ public sealed class CompanionSocket : IAsyncDisposable {
     private ClientWebSocket? _socket;
     /// <summary>
     /// Holds up to 250 frames; the writer never blocks, because QueueEncodedAudio evicts instead of
-    /// waiting, and only SendAudioAsync reads.
+    /// waiting. SendAudioAsync reads, and so does an eviction, at the same time.
     /// </summary>
-    private readonly Channel<ReadOnlyMemory<byte>> _audio = Channel.CreateBounded<ReadOnlyMemory<byte>>(new BoundedChannelOptions(250) { FullMode = BoundedChannelFullMode.Wait, SingleReader = true });
+    private readonly Channel<ReadOnlyMemory<byte>> _audio = Channel.CreateBounded<ReadOnlyMemory<byte>>(new BoundedChannelOptions(250) { FullMode = BoundedChannelFullMode.Wait, SingleReader = false });
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly List<Task> _backgroundTasks = [];
     private CancellationTokenSource? _lifetime;
