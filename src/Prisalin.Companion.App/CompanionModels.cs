@@ -42,6 +42,14 @@ public sealed record CompanionUpdateArtifact(
     [property: JsonPropertyName("size")] long Size,
     [property: JsonPropertyName("sha256")] string Sha256);
 
+public sealed record ObsSource(string Uuid, string Name, bool Active, bool Missing)
+{
+    /// <summary>
+    /// Missing takes precedence over Active, so a missing source never shows as active.
+    /// </summary>
+    public override string ToString() => Missing ? $"{Name} (missing)" : Active ? $"{Name} (active)" : Name;
+}
+
 /// <summary>An enum value with the label its picker shows.</summary>
 public sealed record OverlayChoice<T>(T Value, string Label) where T : struct, Enum
 {

@@ -1,23 +1,9 @@
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Prisalin.Companion.Core;
 
 namespace Prisalin.Companion.App;
-
-public sealed record ObsSource(string Uuid, string Name, bool Active, bool Missing)
-{
-    /// <summary>
-    /// Missing takes precedence over Active, so a missing source never shows as active.
-    /// </summary>
-    public override string ToString() => Missing ? $"{Name} (missing)" : Active ? $"{Name} (active)" : Name;
-}
 
 /// <summary>
 /// Modal confirm dialog that closes with true from the confirm button and false from cancel.
