@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using AvaloniaBorder = Avalonia.Controls.Border;
 using Prisalin.Companion.Abstractions;
 using Prisalin.Companion.Overlay;
 using Prisalin.Companion.SongOverlay;
@@ -195,11 +194,11 @@ public partial class MainWindow : Window
         {
             var grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("28,180,*"), ColumnSpacing = 10 };
             grid.Children.Add(new TextBlock { Text = stage.State switch { TestStageState.Passed => "✓", TestStageState.Running => "…", TestStageState.Blocked => "△", TestStageState.Failed => "!", _ => "○" }, FontSize = 17, VerticalAlignment = VerticalAlignment.Center });
-            var name = new TextBlock { Text = stage.Name, FontWeight = Avalonia.Media.FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+            var name = new TextBlock { Text = stage.Name, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(name, 1); grid.Children.Add(name);
-            var detail = new TextBlock { Text = stage.Detail, Foreground = new SolidColorBrush(Color.Parse("#5A6872")), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+            var detail = new TextBlock { Text = stage.Detail, Foreground = new SolidColorBrush(Color.Parse("#5A6872")), TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(detail, 2); grid.Children.Add(detail);
-            TestStagesPanel.Children.Add(new AvaloniaBorder { Classes = { "soft" }, Child = grid, Padding = new Thickness(14, 11) });
+            TestStagesPanel.Children.Add(new Border { Classes = { "soft" }, Child = grid, Padding = new Thickness(14, 11) });
         }
         // An empty stage list never counts as complete.
         var complete = stages.Count > 0 && stages.All(stage => stage.State == TestStageState.Passed);
@@ -232,7 +231,7 @@ public partial class MainWindow : Window
         VoiceLevelMeter.Foreground = new SolidColorBrush(Color.Parse(optimal ? "#23845B" : nearClip ? "#E58B2B" : "#BD4D4D"));
     }
 
-    private static void RenderMetric(Avalonia.Controls.Panel panel, MetricStatistics metric, Func<double,string> formatter)
+    private static void RenderMetric(Panel panel, MetricStatistics metric, Func<double,string> formatter)
     {
         panel.Children.Clear();
         // The seven tiles always appear in this order, and a missing value shows as a dash.
@@ -240,8 +239,8 @@ public partial class MainWindow : Window
         {
             var stack = new StackPanel { Spacing = 2 };
             stack.Children.Add(new TextBlock { Text = tile.Label, FontSize = 11, Foreground = new SolidColorBrush(Color.Parse("#5A6872")) });
-            stack.Children.Add(new TextBlock { Text = tile.Value is { } value ? formatter(value) : "—", FontWeight = Avalonia.Media.FontWeight.SemiBold });
-            panel.Children.Add(new AvaloniaBorder { Classes = { "soft" }, Child = stack, MinWidth = 96, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(12, 9) });
+            stack.Children.Add(new TextBlock { Text = tile.Value is { } value ? formatter(value) : "—", FontWeight = FontWeight.SemiBold });
+            panel.Children.Add(new Border { Classes = { "soft" }, Child = stack, MinWidth = 96, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(12, 9) });
         }
     }
 
@@ -250,7 +249,7 @@ public partial class MainWindow : Window
         // The "Waiting" placeholder is removed when the first real line arrives.
         if (RecentLogsPanel.Children.Count == 1 && RecentLogsPanel.Children[0] is TextBlock first && first.Text?.StartsWith("Waiting", StringComparison.Ordinal) == true) RecentLogsPanel.Children.Clear();
         // Newest first, keeping at most 20 lines.
-        RecentLogsPanel.Children.Insert(0, new TextBlock { Text = line, Foreground = new SolidColorBrush(Color.Parse("#CFDADD")), FontFamily = new FontFamily("Consolas"), FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        RecentLogsPanel.Children.Insert(0, new TextBlock { Text = line, Foreground = new SolidColorBrush(Color.Parse("#CFDADD")), FontFamily = new FontFamily("Consolas"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
         while (RecentLogsPanel.Children.Count > 20) RecentLogsPanel.Children.RemoveAt(RecentLogsPanel.Children.Count - 1);
     }
 
@@ -272,8 +271,8 @@ public partial class MainWindow : Window
         var paths = CompanionPaths.ForCurrentUser();
         var store = new CompanionSettingsStore(paths.SettingsPath);
         var runtime = new CompanionRuntime(paths, store);
-        var songOverlay = new SongOverlayRuntime(System.IO.Path.Combine(paths.Root, "plugins", "now_playing"), paths.LogsDirectory, runtime.CreatePluginTransport("now_playing"));
-        var prisalinOverlay = new PrisalinOverlayRuntime(System.IO.Path.Combine(paths.Root, "plugins", "prisalin_overlay"), runtime.CreatePluginTransport("prisalin_overlay"));
+        var songOverlay = new SongOverlayRuntime(Path.Combine(paths.Root, "plugins", "now_playing"), paths.LogsDirectory, runtime.CreatePluginTransport("now_playing"));
+        var prisalinOverlay = new PrisalinOverlayRuntime(Path.Combine(paths.Root, "plugins", "prisalin_overlay"), runtime.CreatePluginTransport("prisalin_overlay"));
         return (runtime, store, songOverlay, prisalinOverlay, new ICompanionPluginContribution[] { new TranscriptionPluginContribution(runtime), prisalinOverlay, songOverlay });
     }
 }

@@ -51,7 +51,7 @@ public partial class MainWindow
         PrisalinOverlayEnabledToggle.IsChecked = settings.Enabled;
         SelectOverlayChoice(PrisalinOverlayVisibilityPicker, settings.Visibility);
         SelectOverlayChoice(PrisalinOverlayLayoutPicker, settings.Layout);
-        PrisalinOverlayChatPercentageBox.Value = (decimal)settings.ChatPercentage;
+        PrisalinOverlayChatPercentageBox.Value = settings.ChatPercentage;
         UpdatePrisalinOverlayLayoutPresentation(settings.Layout);
         PrisalinOverlayPreviewButton.Content = _prisalinOverlay.PreviewActive
             ? "End sample preview"
@@ -70,7 +70,7 @@ public partial class MainWindow
             ? "Edit mode is active on the selected monitor. Drag to move; use the lower-right corner to resize."
             : "Edit mode is off. Changes remain a draft until saved.";
         var monitors = _prisalinOverlay.Monitors.Select(value =>
-            new OverlayPickerItem(value.Item1, value.Item2)).ToList();
+            new OverlayPickerItem(value.Id, value.Label)).ToList();
         var savedMonitor = settings.MonitorId;
         // A saved monitor that is no longer connected is kept as a placeholder at the top of the
         // list, so the saved choice stays visible and is not silently replaced by the first
@@ -249,7 +249,7 @@ public partial class MainWindow
         // while an empty box stores an empty string.
         value.CardBackground = PrisalinOverlayCardColorBox.Text?.Trim() ?? value.CardBackground;
         value.TextColor = PrisalinOverlayTextColorBox.Text?.Trim() ?? value.TextColor;
-        value.FontFamily = (PrisalinOverlayFontBox.SelectedItem?.ToString()?.Trim()) ?? value.FontFamily;
+        value.FontFamily = PrisalinOverlayFontBox.SelectedItem?.ToString()?.Trim() ?? value.FontFamily;
         value.FontSize = Convert.ToDouble(PrisalinOverlayFontSizeBox.Value ?? Convert.ToDecimal(value.FontSize));
         value.LifetimeMs = decimal.ToInt32(PrisalinOverlayLifetimeBox.Value ?? value.LifetimeMs);
         value.QueueLimit = decimal.ToInt32(PrisalinOverlayQueueBox.Value ?? value.QueueLimit);

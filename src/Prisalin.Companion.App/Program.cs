@@ -44,7 +44,6 @@ sealed class Program
         }
     }
 
-    [Obsolete]
     private static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()

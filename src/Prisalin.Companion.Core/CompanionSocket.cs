@@ -40,7 +40,7 @@ public sealed class CompanionSocket : IAsyncDisposable {
         var acknowledgement = await ReceiveMessageAsync(_socket, cancellationToken);
         // The handshake must be answered with hello_ack, version 1 and a session id before any
         // background loop starts, so heartbeats never go out with an empty session.
-        if (acknowledgement.Type != "hello_ack" || acknowledgement.Version != 1 || acknowledgement.SessionId is null) {
+        if (acknowledgement.Type != "hello_ack" || acknowledgement.Version != ProtocolV1.Version || acknowledgement.SessionId is null) {
             throw new InvalidDataException("Prisalin returned an incompatible companion handshake.");
         }
         SessionId = acknowledgement.SessionId.Value;
@@ -55,7 +55,7 @@ public sealed class CompanionSocket : IAsyncDisposable {
     public bool QueueEncodedAudio(ReadOnlyMemory<byte> encoded) {
         // Frames outside 64 to 6464 bytes or without the "LACP" prefix are refused before queuing,
         // so the sender only ever sees framed audio.
-        if (encoded.Length is < 64 or > 6464 || !encoded.Span.Slice(0, 4).SequenceEqual("LACP"u8)) {
+        if (encoded.Length is < ProtocolV1.AudioHeaderBytes or > 6464 || !encoded.Span.Slice(0, 4).SequenceEqual("LACP"u8)) {
             return false;
         }
         if (_audio.Writer.TryWrite(encoded)) {
@@ -68,7 +68,7 @@ public sealed class CompanionSocket : IAsyncDisposable {
         return _audio.Writer.TryWrite(encoded);
     }
     public bool QueueBridgeAudio(ReadOnlyMemory<byte> encoded) {
-        if (encoded.Length < 64 || !encoded.Span.Slice(0, 4).SequenceEqual("LACP"u8)) {
+        if (encoded.Length < ProtocolV1.AudioHeaderBytes || !encoded.Span.Slice(0, 4).SequenceEqual("LACP"u8)) {
             return false;
         }
         var bridged = encoded.ToArray();
@@ -146,7 +146,7 @@ public sealed class CompanionSocket : IAsyncDisposable {
             body.Write(buffer, 0, result.Count);
             // The whole message is capped at 64 KiB across fragments, so a peer cannot grow the
             // buffer without limit.
-            if (body.Length > 65536) {
+            if (body.Length > ProtocolV1.MaxJsonBytes) {
                 throw new InvalidDataException("Prisalin message exceeds the protocol limit.");
             }
         } while (!result.EndOfMessage);

@@ -11,7 +11,7 @@ namespace Prisalin.Companion.Core;
 public sealed class PairingClient(HttpClient http) {
     public async Task<DeviceCredential> PairAsync(string packagePath, object device, CancellationToken cancellationToken) {
         var package = JsonSerializer.Deserialize<PairingBootstrap>(await File.ReadAllBytesAsync(packagePath, cancellationToken), ProtocolV1.JsonOptions) ?? throw new InvalidDataException("Pairing package is invalid.");
-        if (package.Format != "prisalin-companion-bootstrap-v1" || package.ProtocolVersion != 1) {
+        if (package.Format != "prisalin-companion-bootstrap-v1" || package.ProtocolVersion != ProtocolV1.Version) {
             throw new InvalidDataException("Pairing package is incompatible with this companion.");
         }
         // ExpiresAt is compared as Unix milliseconds in UTC.

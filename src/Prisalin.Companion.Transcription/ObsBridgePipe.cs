@@ -89,7 +89,7 @@ public sealed class ObsBridgePipe : IAsyncDisposable
             var length = BinaryPrimitives.ReadUInt32LittleEndian(lengthBytes);
             // A zero length is rejected with the oversize case; the 65,536 cap matches the pipe
             // buffers and the limit WriteAsync enforces on outgoing envelopes.
-            if (length is 0 or > 65_536)
+            if (length is 0 or > ProtocolV1.MaxJsonBytes)
             {
                 throw new InvalidDataException("OBS bridge message exceeds its limit.");
             }
@@ -137,7 +137,7 @@ public sealed class ObsBridgePipe : IAsyncDisposable
     public static async Task WriteAsync(Stream stream, object message, CancellationToken cancellationToken)
     {
         var body = JsonSerializer.SerializeToUtf8Bytes(message, ProtocolV1.JsonOptions);
-        if (body.Length > 65_536)
+        if (body.Length > ProtocolV1.MaxJsonBytes)
         {
             throw new InvalidDataException("Companion IPC message exceeds its limit.");
         }

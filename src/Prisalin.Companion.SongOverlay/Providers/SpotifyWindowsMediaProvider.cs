@@ -47,7 +47,7 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
     private async void OnSessionCollectionChanged(GlobalSystemMediaTransportControlsSessionManager sender, object args) { try { await SelectSessionAsync(CancellationToken.None).ConfigureAwait(false); } catch (Exception exception) { _log("spotify_session_refresh_failed", "Could not refresh Spotify media sessions", exception); } }
     public async Task SelectSessionAsync(CancellationToken cancellationToken)
     {
-        var session = _manager?.GetSessions().FirstOrDefault(IsSpotifySession);
+        var session = _manager?.GetSessions().FirstOrDefault(IsEnabledSourceSession);
         // When the same session is still selected, its track is read and enriched again, and
         // session handlers are not subscribed twice.
         if (ReferenceEquals(session, _session)) { if (_session is not null) await RefreshAndPublishAsync("snapshot", true, cancellationToken).ConfigureAwait(false); return; }
@@ -134,7 +134,7 @@ internal sealed class SpotifyWindowsMediaProvider : IMediaProvider, IAsyncDispos
     /// A session counts when the source detected from its app model ID is one of the enabled
     /// sources; the first match among the current sessions wins.
     /// </summary>
-    private bool IsSpotifySession(GlobalSystemMediaTransportControlsSession session) => MediaSourceCatalog.DetectEnabled(session.SourceAppUserModelId, null, null, null, _settings().EnabledSources) is { } source && _settings().EnabledSources.Contains(source);
+    private bool IsEnabledSourceSession(GlobalSystemMediaTransportControlsSession session) => MediaSourceCatalog.DetectEnabled(session.SourceAppUserModelId, null, null, null, _settings().EnabledSources) is { } source && _settings().EnabledSources.Contains(source);
     private static async Task<CoverPayload?> ReadCoverAsync(IRandomAccessStreamReference? reference, CancellationToken cancellationToken)
     {
         if (reference is null) return null;
