@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Prisalin.Companion.Abstractions;
 
 /// <summary>Small immutable command exposed through the generic plugin panel.</summary>

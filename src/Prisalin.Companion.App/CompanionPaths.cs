@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-
 namespace Prisalin.Companion.App;
 
 public sealed record CompanionPaths(

@@ -1,15 +1,4 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.WebSockets;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Interactivity;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
-using Prisalin.Companion.Overlay;
-using Prisalin.Companion.Protocol;
 
 namespace Prisalin.Companion.App;
 

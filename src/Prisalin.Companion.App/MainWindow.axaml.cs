@@ -1,7 +1,4 @@
 using Avalonia.Controls;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using Prisalin.Companion.Overlay;
 
 namespace Prisalin.Companion.App;

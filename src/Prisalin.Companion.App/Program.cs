@@ -1,7 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.Linq;
-using System.Threading;
 using Avalonia;
 using Prisalin.Companion.Transcription;
 

@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Net.WebSockets;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Channels;
-using System.Threading.Tasks;
 using Prisalin.Companion.Protocol;
 namespace Prisalin.Companion.Core;
 public sealed class CompanionSocket : IAsyncDisposable {

@@ -1,10 +1,4 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Net.Http.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 using Prisalin.Companion.Protocol;
 namespace Prisalin.Companion.Core;

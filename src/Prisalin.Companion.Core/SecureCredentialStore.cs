@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Prisalin.Companion.Protocol;

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace Prisalin.Companion.SongOverlay;
 internal sealed record TrackPayload( [property:JsonPropertyName("key")] string Key,[property:JsonPropertyName("title")] string Title,[property:JsonPropertyName("artist")] string Artist,[property:JsonPropertyName("album")] string Album,[property:JsonPropertyName("release_year")] string ReleaseYear,[property:JsonPropertyName("link")] string Link,[property:JsonPropertyName("cover")] CoverPayload Cover);

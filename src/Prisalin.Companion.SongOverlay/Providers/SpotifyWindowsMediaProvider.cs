@@ -1,4 +1,3 @@
-using Prisalin.Companion.Core;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Security.Cryptography;
