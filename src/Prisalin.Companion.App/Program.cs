@@ -13,8 +13,8 @@ sealed class Program
     public static void Main(string[] args)
     {
 #if DEBUG
-        Console.OutputEncoding = System.Text.UTF8Encoding.UTF8;
-        Console.InputEncoding = System.Text.UTF8Encoding.UTF8;
+        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        Console.InputEncoding = System.Text.Encoding.UTF8;
 #endif
 
         if (args.Length > 0 && args[0] == TranscriptionHelperProcess.HelperArgument)
